@@ -1,0 +1,13 @@
+using System.IO.Compression;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media.Media3D;
+
+namespace TalmeLor;
+
+/// <summary>
+/// Record equality compares Pixels and Mask by array reference, not contents.
+/// </summary>
+public sealed record ProjectData(
+    byte[] Pixels, byte[] Mask, int Width, int Height, ProjectSettings Settings,
+    DepthMeshResult Depth);

@@ -34,3 +34,4 @@ public static class CloudRaster{
    bgra[i*4]=(byte)InkB;bgra[i*4+1]=(byte)InkG;bgra[i*4+2]=(byte)InkR;bgra[i*4+3]=v;}
   return bgra;}
 }
+public readonly record struct CloudPoint(double X,double Y,double Z);

@@ -99,3 +99,5 @@ public sealed class DepthBrushSession
             }
     }
 }
+
+public enum DepthBrush { Raise, Lower, Smooth }

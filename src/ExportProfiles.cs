@@ -272,3 +272,6 @@ public static class ExportProfiles
         return "The receiving application must support this file format and the intended subsurface engraving workflow. Verify file dimensions, orientation and generated points before processing. Selecting a machine profile does not add missing texture or convert the file into a machine job; compatibility with your setup still needs verification.";
     }
 }
+
+public static class MachineProfile { public const int ComMarkerB4 = 0; }
+public static class ExportOrientation { public const int OriginalComMarker = 0; }

@@ -350,7 +350,7 @@ namespace TalmeLor
             var visible=tool.SelectedIndex==0&&before.IsChecked!=true?Visibility.Visible:Visibility.Collapsed;
             selection.Visibility=before.IsChecked==true?Visibility.Collapsed:Visibility.Visible;
             for(int i=0;i<handles.Count;i++){var p=HandlePoint(i,Result);Canvas.SetLeft(handles[i],p.X-5);Canvas.SetTop(handles[i],p.Y-5);handles[i].Visibility=visible;}
-            var top=OvalPoint(0,-Result.FaceHeight*vh/2,Result),stem=HandlePoint(8,Result);
+            Point top=OvalPoint(0,-Result.FaceHeight*vh/2,Result),stem=HandlePoint(8,Result);
             rotationStem.X1=top.X;rotationStem.Y1=top.Y;rotationStem.X2=stem.X;rotationStem.Y2=stem.Y;rotationStem.Visibility=visible;
             selectionInfo.Text=$"Oval: {Result.FaceWidth*100:0}% wide × {Result.FaceHeight*100:0}% high • rotation {Result.FaceRotation:0}°";
         }

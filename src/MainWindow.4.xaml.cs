@@ -1,16 +1,9 @@
-using ClipperLib;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using Microsoft.Win32;
 using System.Windows.Media.Media3D;
-using CrystalEngine;
-using TalmeLor.Cutout;
-using TalmeLor.Machine;
-using TalmeLor.Project;
-using TalmeLor.Support;
-using TalmeLor.Updates;
 using System.Text.Json;
 
 namespace TalmeLor;

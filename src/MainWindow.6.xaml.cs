@@ -10,6 +10,7 @@ public partial class MainWindow : Window
     enum BrushMode
     {
         Erase,
-        Restore
+        Restore,
+        None
     }
 }

@@ -104,7 +104,7 @@ public static class PhotoQualityTests
         var oriented=ExportProfiles.Orient(scene,1);
         // Orientation 1 maps (x,y,z) to (x,-z,y); distances between points must not change and the
         // scene must stay unmodified.
-        check(oriented.Points[0]==new(1,-3,2)&&(oriented.Points[1]-oriented.Points[0]).Length==(scene.Points[1]-scene.Points[0]).Length&&scene.Points[0]==new(1,2,3),"Z-up handoff preserves scale and original points");
+        check(oriented.Points[0]==new Point3D(1,-3,2)&&(oriented.Points[1]-oriented.Points[0]).Length==(scene.Points[1]-scene.Points[0]).Length&&scene.Points[0]==new Point3D(1,2,3),"Z-up handoff preserves scale and original points");
         // Clearing the shared mask also clears the PhotoMask of rendered, so no pixel is inside
         // the cutout.
         Array.Fill(mask,(byte)0);check(PortraitPoints.Generate(rendered,settings,0,0,200,200,20,20,0,0).Count==0,"Empty cutout produces no portrait points");

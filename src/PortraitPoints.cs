@@ -113,7 +113,7 @@ public static class PortraitPoints
         }
         return points;
     }
-    public static (byte[], float[], int, int) MeshGrid(byte[] mask, float[] depth, int w, int h, int maxEdge = 512)
+    public static (byte[] Mask, float[] Depth, int Width, int Height) MeshGrid(byte[] mask, float[] depth, int w, int h, int maxEdge = 512)
     {
         if (maxEdge < 2 || maxEdge > 1036) throw new ArgumentOutOfRangeException(nameof(maxEdge), "Mesh detail must be between 2 and 1036 pixels.");
         if (w < 2 || h < 2 || mask.Length != checked(w * h) || depth.Length != mask.Length) throw new ArgumentException("Invalid depth grid dimensions.");

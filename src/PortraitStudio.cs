@@ -49,7 +49,7 @@ public static class PortraitStudio
         return (u + .5) / 4_294_967_296;
     }
 
-    public static (double Black, double White, double Gamma) AutoTone(byte[] bgra, byte[] mask)
+    public static (double PhotoBlackLift, double PhotoHighlightBrilliance, double PhotoGamma) AutoTone(byte[] bgra, byte[] mask)
     {
         long count = 0; var histogram = new long[256];
         for (int i = 0; i < mask.Length; i++) if (mask[i] >= 128)

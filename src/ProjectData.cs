@@ -10,4 +10,4 @@ namespace TalmeLor;
 /// </summary>
 public sealed record ProjectData(
     byte[] Pixels, byte[] Mask, int Width, int Height, ProjectSettings Settings,
-    DepthMeshResult Depth);
+    DepthMeshResult? Depth = null);

@@ -211,6 +211,10 @@ public static class ProjectFile
     }
 }
 
+/// <summary>ProjectSettings.Layout values: LayoutCombo index 0 is the portrait alone.</summary>
+public static class LayoutMode { public const int Portrait = 0; }
+public static class PortraitLayout { public const int Upright = LayoutMode.Portrait; }
+
 public sealed class ProjectSettings
 {
     public string Name { get; set; } = "";

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         _beforeAutoTune=null; _undoMasks.Clear(); _redoMasks.Clear();
         // The size passed here matches the hard-coded 240x300 above. AddPhotoTone must follow
         // Generate because it writes into the new model.
-        _depthModel = DepthMeshGenerator.Generate(_originalPixels,_mask,240,300,"Standard",0.5,0.5); _approved = true; _backend="Built-in sample relief"; AddPhotoTone();
+        _depthModel = DepthMeshGenerator.Generate(_originalPixels,_mask,240,300,"Standard",0.5,0.5); _scene = null; _approved = true; _backend="Built-in sample relief"; AddPhotoTone();
         ApplySettings(new ProjectSettings { Name = "Your keepsake", Message = "A moment, forever", Backend=_backend });
         _projectPath = null; _dirty=true;
         RenderMaskedImage(); ShowCrystal();

@@ -9,4 +9,18 @@ public partial class App : Application
     /// uses to run the self-test; known before the main window is built.
     /// </summary>
     public static bool TestMode { get; } = Array.IndexOf(Environment.GetCommandLineArgs(), "--self-test") >= 0;
+
+    /// <summary>
+    /// With --owner-key &lt;private key file&gt; the owner's key manager opens instead of the main window.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        var owner = Array.IndexOf(e.Args, "--owner-key");
+        if (owner >= 0 && owner + 1 < e.Args.Length) ShowOwnerKeyManager(e.Args[owner + 1]);
+        else StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+        base.OnStartup(e);
+    }
+
+    // In App.OwnerKey.cs, which compiles together with LicenseWindow.cs.
+    static partial void ShowOwnerKeyManager(string privateKeyPath);
 }

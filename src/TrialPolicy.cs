@@ -4,6 +4,12 @@ using System.Text.Json;
 namespace TalmeLor;
 
 /// <summary>
+/// Where the 24-hour trial stands. Unavailable covers a corrupt record, a record for another
+/// machine and a record locked after the clock was rolled back.
+/// </summary>
+internal enum TrialState { NotStarted, Active, Expired, Unavailable }
+
+/// <summary>
 /// Trial data per product and machine; ClockTampered defaults false.
 /// </summary>
 internal sealed record TrialRecord(

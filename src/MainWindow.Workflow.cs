@@ -17,11 +17,14 @@ public partial class MainWindow
         if (!_mask.Any(v => v >= 128)) { StatusText.Text = "Load a photo and keep some of the portrait first."; return; }
         // These are the only detail names the depth grid and the built-in generator recognise.
         string detail = DetailCombo.SelectedIndex switch { 0 => "Draft", 2 => "High Detail", _ => "Standard" };
+        // The built-in relief takes the depth preset (0, .5 or 1) and the fine depth as 0..1.
+        double portrait = PortraitDepthCombo.SelectedIndex / 2.0;
+        double fine = (FineDepthSlider.Value - FineDepthSlider.Minimum) / (FineDepthSlider.Maximum - FineDepthSlider.Minimum);
         var pixels = _originalPixels; var mask = _mask; int width = _pixelWidth, height = _pixelHeight;
         _refreshTimer.Stop(); _busy = true; SetWorkspaceBusy(true);
         StatusText.Text = "Generating depth locally…"; _cloudState.Text = "Generating depth…";
         (DepthMeshResult Model, string Backend) result;
-        try { result = await Task.Run(() => (AiDepthEstimator.Estimate(pixels, mask, width, height, detail, out var backend), backend)); }
+        try { result = await Task.Run(() => (AiDepthEstimator.Estimate(pixels, mask, width, height, detail, portrait, fine, out var backend), backend)); }
         catch (Exception ex) { StatusText.Text = _cloudState.Text = "Could not generate depth: " + ex.Message; return; }
         finally { _busy = false; SetWorkspaceBusy(false); }
         // AddPhotoTone writes into the new model, so it runs right after the model is set.

@@ -157,3 +157,51 @@ internal static class PortraitToneQualityTests
         check(older.EngravingPeakTone==1&&older.EngravingGamma==1,"Older project files default to the unchanged engraving response");
     }
 }
+
+/// <summary>
+/// Flat grayscale photo mode: the photo itself is the model, on a depth plane of 0.5, and the
+/// settings drop lettering, layers and every depth pass while keeping the tone settings.
+/// </summary>
+public static class FlatPhoto
+{
+    public static DepthMeshResult FromPhoto(byte[] bgra,byte[] mask,int width,int height)
+    {
+        // Only the first width*height pixels are read, so a larger buffer is accepted.
+        if(width<2||height<2||mask.Length<width*height||bgra.Length<width*height*4)throw new ArgumentException("Invalid photo dimensions.");
+        var photoMask=mask[..(width*height)];var photoLuma=new float[width*height];
+        // The same Rec. 709 expression as MainWindow.AddPhotoTone, so both give identical tones.
+        for(int i=0;i<photoLuma.Length;i++){int o=i*4;photoLuma[i]=(0.2126f*bgra[o+2]+0.7152f*bgra[o+1]+0.0722f*bgra[o])/255f;}
+        int w=width,h=height;byte[] gridMask;float[] luma;
+        // Small photos keep their own grid, so Mask and Luma equal the photo fields and a
+        // reopened project (which saves only Mask, Depth and Luma) rebuilds identically.
+        if(Math.Max(width,height)<=DepthQuality.MaxEdge){gridMask=(byte[])photoMask.Clone();luma=(float[])photoLuma.Clone();}
+        else{
+            (w,h)=DepthQuality.GridSize(width,height,DepthQuality.MaxEdge,DepthQuality.MaxEdge,"High Detail");gridMask=new byte[w*h];luma=new float[w*h];
+            // Each cell samples the photo pixel under its centre, as AddPhotoTone does.
+            for(int gy=0;gy<h;gy++)for(int gx=0;gx<w;gx++){int px=Math.Min(width-1,(int)((gx+0.5)*width/w)),py=Math.Min(height-1,(int)((gy+0.5)*height/h));gridMask[gy*w+gx]=photoMask[py*width+px];luma[gy*w+gx]=photoLuma[py*width+px];}
+        }
+        var bgraPreview=new byte[w*h*4];
+        for(int i=0;i<w*h;i++){bgraPreview[i*4]=bgraPreview[i*4+1]=bgraPreview[i*4+2]=128;bgraPreview[i*4+3]=gridMask[i];}
+        return new DepthMeshResult{Width=w,Height=h,Depth=Enumerable.Repeat(.5f,w*h).ToArray(),Mask=gridMask,PreviewBgra=bgraPreview,Luma=luma,PhotoLuma=photoLuma,PhotoMask=photoMask,PhotoWidth=width,PhotoHeight=height};
+    }
+
+    /// <summary>
+    /// A new model on the 0.5 depth plane without brush edits; SceneBuilder later puts every vertex
+    /// and point on the zero-relief plane.
+    /// </summary>
+    public static DepthMeshResult Flatten(DepthMeshResult model)=>
+        new(){Width=model.Width,Height=model.Height,Depth=Enumerable.Repeat(.5f,model.Width*model.Height).ToArray(),Mask=model.Mask,PreviewBgra=model.PreviewBgra,Luma=model.Luma,PhotoLuma=model.PhotoLuma,PhotoMask=model.PhotoMask,PhotoWidth=model.PhotoWidth,PhotoHeight=model.PhotoHeight};
+
+    /// <summary>
+    /// A copy of the settings for flat mode; the caller's object, and so its text style choices,
+    /// stays as it was. Tone, pattern, spacing, crystal and offsets are kept.
+    /// </summary>
+    public static ProjectSettings Settings(ProjectSettings s)
+    {
+        var flat=PortraitEnhancements.Clone(s);
+        flat.FlatPhoto=true;flat.Layout=0;flat.PortraitLayers=1;flat.PhotoDetailMm=0;
+        flat.SoftenDepthRidges=false;flat.RepairDepthSpikes=false;flat.DepthSmoothing=0;flat.InvertDepth=false;
+        flat.DepthGamma=1;flat.DepthFar=0;flat.DepthNear=1;flat.DepthCurve=0;
+        return flat;
+    }
+}

@@ -16,11 +16,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         var owner = Array.IndexOf(e.Args, "--owner-key");
-        if (owner >= 0 && owner + 1 < e.Args.Length) ShowOwnerKeyManager(e.Args[owner + 1]);
+        if (owner >= 0 && owner + 1 < e.Args.Length) new OwnerLicenseWindow(e.Args[owner + 1]).Show();
         else StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
         base.OnStartup(e);
     }
-
-    // In App.OwnerKey.cs, which compiles together with LicenseWindow.cs.
-    static partial void ShowOwnerKeyManager(string privateKeyPath);
 }

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Windows;
+using System.Windows.Markup;
 
 namespace TalmeLor;
 
@@ -15,6 +17,9 @@ public partial class App : Application
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
+        // Bindings convert typed numbers with the element Language, en-US unless set; the number
+        // boxes (and their self-tests) take values in the user's culture.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
         var owner = Array.IndexOf(e.Args, "--owner-key");
         if (owner >= 0 && owner + 1 < e.Args.Length) new OwnerLicenseWindow(e.Args[owner + 1]).Show();
         else StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);

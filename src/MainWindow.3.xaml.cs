@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
         ShowPhotoMode();
         _view = "depth";
-        ShowDepthPreview();
+        TryAction(ShowDepthPreview);
     }
 
     private (double Width, double Depth, double MaximumBrightness) CurrentModelDimensions() =>

@@ -112,12 +112,11 @@ public sealed class DepthEditorWindow : Window
 
     /// <summary>
     /// The edits are returned even when all are zero, so clearing earlier edits can be applied.
-    /// DialogResult can be set only on a modal window; a window opened with Show is closed instead.
     /// </summary>
     void Apply()
     {
         Session.EndStroke();Result=(float[])Session.Edits.Clone();
-        try{DialogResult=true;}catch(InvalidOperationException){Close();}
+        DialogResult=true;
     }
 
     Point ToGrid(Point p)=>new(p.X*model.Width/canvas.ActualWidth,p.Y*model.Height/canvas.ActualHeight);

@@ -9,7 +9,6 @@ public static class FineTuning
 {
     public static DepthMeshResult Depth(DepthMeshResult model, ProjectSettings s)
     {
-        if (s.DepthSmoothing < 0 || s.DepthSmoothing > 3) throw new InvalidDataException("Depth smoothing must be 0–3.");
         int w = model.Width, h = model.Height;
         var mask = model.Mask;
         var depth = (float[])model.Depth.Clone();

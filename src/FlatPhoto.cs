@@ -166,8 +166,6 @@ public static class FlatPhoto
 {
     public static DepthMeshResult FromPhoto(byte[] bgra,byte[] mask,int width,int height)
     {
-        // Only the first width*height pixels are read, so a larger buffer is accepted.
-        if(width<2||height<2||mask.Length<width*height||bgra.Length<width*height*4)throw new ArgumentException("Invalid photo dimensions.");
         var photoMask=mask[..(width*height)];var photoLuma=new float[width*height];
         // The same Rec. 709 expression as MainWindow.AddPhotoTone, so both give identical tones.
         for(int i=0;i<photoLuma.Length;i++){int o=i*4;photoLuma[i]=(0.2126f*bgra[o+2]+0.7152f*bgra[o+1]+0.0722f*bgra[o])/255f;}

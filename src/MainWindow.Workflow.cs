@@ -298,8 +298,6 @@ public partial class MainWindow
     /// </summary>
     private void ApplyPhotoFrame(PhotoFrame frame, string status)
     {
-        // The same limit as loading a photo, so the project stays saveable.
-        if (frame.Width > 4096 || frame.Height > 4096) throw new InvalidDataException("Please use a photo at most 4096 pixels on each side.");
         var previous = _originalPixels == null || _mask == null ? null : CaptureProject();
         _originalPixels = frame.Pixels; _mask = frame.Mask; _pixelWidth = frame.Width; _pixelHeight = frame.Height; _stride = _pixelWidth * 4;
         _undoMasks.Clear(); _redoMasks.Clear(); _beforeAutoTune = null; _currentImagePath = null;

@@ -6,13 +6,12 @@ public sealed class PhotoHistory
     readonly List<PhotoFrame> undo=[],redo=[];
     public PhotoFrame Current{get;private set;}
     public bool CanUndo=>undo.Count>0;public bool CanRedo=>redo.Count>0;
-    public PhotoHistory(PhotoFrame initial)=>Current=initial??throw new ArgumentNullException(nameof(initial));
+    public PhotoHistory(PhotoFrame initial)=>Current=initial;
     /// <summary>
     /// A new frame makes the redo entries invalid; committing the current frame again changes nothing.
     /// </summary>
     public void Commit(PhotoFrame next)
     {
-        ArgumentNullException.ThrowIfNull(next);
         if(ReferenceEquals(next,Current))return;
         undo.Add(Current);redo.Clear();Current=next;
     }
@@ -29,7 +28,6 @@ public static class PhotoEditing
     /// </summary>
     public static PhotoFrame Thumbnail(PhotoFrame source,int maxEdge)
     {
-        if(maxEdge<2)throw new ArgumentOutOfRangeException(nameof(maxEdge));
         double scale=Math.Min(1,(double)maxEdge/Math.Max(source.Width,source.Height));
         if(scale>=1)return source.Copy();
         int width=Math.Max(2,(int)Math.Round(source.Width*scale)),height=Math.Max(2,(int)Math.Round(source.Height*scale));

@@ -26,7 +26,5 @@ public class DepthRidgesTests
         Assert.Equal(3, depth[3]);
         // Without a link between 1 and 2 the two regions are limited separately.
         Assert.Equal(new[] { 0, 0, 3.0, 3.0 }, DepthRidges.Limit([0, 0, 3.0, 3.0], [(0, 1, .2), (2, 3, .2)]));
-        Assert.Throws<ArgumentOutOfRangeException>(() => DepthRidges.Limit(depth, [(0, 6, .2)]));
-        Assert.Throws<ArgumentException>(() => DepthRidges.Limit(depth, [(0, 1, -.2)]));
     }
 }

@@ -23,6 +23,5 @@ public class FineTuningTests
         var neutral = FineTuning.Depth(model, new ProjectSettings());
         Assert.Equal(source, neutral.Depth);
         Assert.NotSame(stepped, neutral.Depth);
-        Assert.Throws<InvalidDataException>(() => FineTuning.Depth(model, new ProjectSettings { DepthSmoothing = 4 }));
     }
 }

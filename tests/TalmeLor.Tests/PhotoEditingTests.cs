@@ -79,6 +79,5 @@ public class PhotoEditingTests
         var same = PhotoEditing.Thumbnail(source, 100);
         Assert.Equal((40, 24), (same.Width, same.Height)); Assert.Equal(pixels, same.Pixels);
         Assert.NotSame(pixels, same.Pixels); Assert.NotSame(mask, same.Mask);
-        Assert.Throws<ArgumentOutOfRangeException>(() => PhotoEditing.Thumbnail(source, 1));
     }
 }

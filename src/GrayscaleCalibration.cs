@@ -69,13 +69,6 @@ public static class GrayscaleCalibration
             var csv = new StringBuilder("Patch,Gray level,Percent,Observed result,Notes\n");
             for (int i = 0; i < Levels.Length; i++) csv.Append($"{i + 1},{Levels[i]},{Percent(Levels[i])},,\n");
             File.WriteAllText(Path.Combine(dir, "Results.csv"), csv.ToString(), new UTF8Encoding(false));
-            File.WriteAllText(Path.Combine(dir, "README.txt"),
-                "GRAYSCALE TEST\n\n" +
-                "Extract every file of this ZIP into one folder before importing. Import Grayscale-test.obj and keep the OBJ, MTL and PNG together; enable Texture Image so the patches are read from the PNG.\n\n" +
-                "The chart is 29 x 9 mm and faces +Z: 11 patches of 4 x 4 mm with 1 mm gaps, six per row, patch 1 at the top left. Patch 1 is gray level 0 (black) and patch 11 is 255 (white); Reference.png prints each level under its patch.\n\n" +
-                "Engrave it with your usual settings and note what each patch looks like in Results.csv.\n\n" +
-                "This is a test design, not automatic calibration. No laser settings are included or changed.\n",
-                new UTF8Encoding(false));
             ZipFile.CreateFromDirectory(dir, temp, CompressionLevel.Optimal, false);
             File.Move(temp, zipPath, true);
         }

@@ -19,13 +19,13 @@ public static class AiDepthEstimator
     public static DepthMeshResult Estimate(byte[] bgra, byte[] mask, int width, int height, string detail, double portraitDepth, double fineDepth, out string backend)
     {
         var options = TrialModels.Load(); string prefix = "";
+        // The mask replaces the alpha, so PrepareRgb blends cut-out pixels over the same light
+        // gray as SampleInput.
+        var pixels = (byte[])bgra.Clone(); for (int i = 0; i < mask.Length; i++) pixels[i * 4 + 3] = mask[i];
         if (options.Depth == "da3-mono")
             try
             {
                 var model = TrialModels.Get("da3-mono");
-                // The mask replaces the alpha, so PrepareRgb blends cut-out pixels over the same light
-                // gray as SampleInput.
-                var pixels = (byte[])bgra.Clone(); for (int i = 0; i < mask.Length; i++) pixels[i * 4 + 3] = mask[i];
                 var map = QualityInference.Run(TrialModels.VerifiedPath(model), model, pixels, width, height, options.DepthSize, options.ForceCpu);
                 var result = BuildDepthResult(mask, width, height, detail, map.Values, map.Width, map.Height);
                 backend = map.Backend; return result;
@@ -35,7 +35,7 @@ public static class AiDepthEstimator
         if (File.Exists(path))
             try
             {
-                var map = RunExisting(path, bgra, mask, width, height, options.ForceCpu);
+                var map = RunExisting(path, pixels, width, height, options.ForceCpu);
                 var result = BuildDepthResult(mask, width, height, detail, map.Values, map.Width, map.Height);
                 backend = prefix + map.Backend; return result;
             }
@@ -102,15 +102,9 @@ public static class AiDepthEstimator
     /// The existing model takes a 518 square RGB tensor with ImageNet mean and std and returns
     /// relative depth (larger = nearer) in its last two dimensions. DirectML first, then the CPU.
     /// </summary>
-    static ModelMap RunExisting(string path, byte[] bgra, byte[] mask, int width, int height, bool cpu)
+    static ModelMap RunExisting(string path, byte[] pixels, int width, int height, bool cpu)
     {
-        float[] mean = { 0.485f, 0.456f, 0.406f }, std = { 0.229f, 0.224f, 0.225f };
-        var input = new DenseTensor<float>([1, 3, InputSize, InputSize]);
-        for (int y = 0; y < InputSize; y++)
-            for (int x = 0; x < InputSize; x++)
-                for (int c = 0; c < 3; c++)
-                    // Channel 2 - c reads BGRA bytes in RGB order.
-                    input[0, c, y, x] = (float)((SampleInput(bgra, mask, width, height, (x + .5) * width / InputSize - .5, (y + .5) * height / InputSize - .5, 2 - c) - mean[c]) / std[c]);
+        var input = new DenseTensor<float>(ModelPixels.PrepareRgb(pixels, width, height, InputSize), [1, 3, InputSize, InputSize]);
         if (cpu) return RunOnce(path, input, false);
         try { return RunOnce(path, input, true); }
         catch { return RunOnce(path, input, false); }

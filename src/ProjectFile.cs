@@ -137,6 +137,12 @@ public static class ProjectFile
             // Project files are loaded without writing an untrusted temporary PNG.
             using MemoryStream photo = new();
             photoStream.CopyTo(photo); photo.Position = 0;
+            // The frame header gives the size without decoding the pixels, so the limit below is
+            // checked before the whole image is decoded.
+            BitmapFrame header = BitmapDecoder.Create(photo, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
+            width = header.PixelWidth; height = header.PixelHeight; photo.Position = 0;
+            // The 4096 limit bounds the pixel buffer at 4096 * 4096 * 4 = 67,108,864 bytes.
+            if (width is < 2 or > 4096 || height is < 2 or > 4096) throw new InvalidDataException("Invalid photo dimensions.");
             BitmapImage image = new();
             image.BeginInit();
             // OnLoad decodes the whole image during EndInit, before the MemoryStream is disposed
@@ -144,9 +150,6 @@ public static class ProjectFile
             image.CacheOption = BitmapCacheOption.OnLoad;
             image.StreamSource = photo;
             image.EndInit();
-            width = image.PixelWidth; height = image.PixelHeight;
-            // The 4096 limit bounds the pixel buffer at 4096 * 4096 * 4 = 67,108,864 bytes.
-            if (width is < 2 or > 4096 || height is < 2 or > 4096) throw new InvalidDataException("Invalid photo dimensions.");
             // Converting to Bgra32 gives the same four bytes per pixel that Save encodes, whatever
             // format the PNG was stored in.
             FormatConvertedBitmap converted = new(image, PixelFormats.Bgra32, null, 0);

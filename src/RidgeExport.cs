@@ -53,8 +53,12 @@ public static class RidgeExport
         string sourceMaterial = Path.Combine(sourceDirectory, materialName);
         string mapKd = File.ReadLines(sourceMaterial).Single(l => l.StartsWith("map_Kd ")); string textureName = mapKd[7..];
         if (textureName != Path.GetFileName(textureName)) throw new InvalidDataException("Expected companion texture");
-        File.Copy(sourceMaterial, Path.Combine(directory, materialName), true);
-        File.Copy(Path.Combine(sourceDirectory, textureName), Path.Combine(directory, textureName), true);
+        // Beside the source OBJ the material and texture are already in place; a copy onto itself would throw.
+        if (!string.Equals(directory, sourceDirectory, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Copy(sourceMaterial, Path.Combine(directory, materialName), true);
+            File.Copy(Path.Combine(sourceDirectory, textureName), Path.Combine(directory, textureName), true);
+        }
         using var writer = new StreamWriter(destination);
         int v = 0, n = 0;
         // Lines are written in their original order, with v and vn lines replaced in sequence, so

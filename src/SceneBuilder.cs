@@ -124,6 +124,7 @@ public static class SceneBuilder
         // The portrait centre is limited so that the portrait stays between the text bands. The
         // default position is midway between them, plus OffsetY.
         double portraitYMin = ySnug + cropHeightMm / 2, portraitYMax = y - cropHeightMm / 2;
+        if (portraitYMin > portraitYMax) throw new InvalidOperationException("The layout exceeds the 3 mm safe margin. Reduce text size or portrait depth.");
         double portraitXset = Math.Clamp(s.OffsetX, -portraitSafeX, portraitSafeX);
         double portraitYset = Math.Clamp((ySnug + y) / 2 + s.OffsetY, portraitYMin, portraitYMax);
         scene.PortraitCenter = new(portraitXset, portraitYset, zCenter);

@@ -20,7 +20,7 @@ internal static class MachineCompatibilityTests
             "Existing destination indices retain their original export formats");
         check(ExportProfiles.ExtensionFor(5) == ".dxf" && ExportProfiles.ExtensionFor(6) == ".obj",
             "New destinations select DXF points and V5 Photo OBJ separately");
-        check("PLY point cloud|*.ply|XYZ point cloud|*.xyz|DXF 3D points|*.dxf".Contains("*.dxf"), "Both manual point dialogs offer DXF through the shared filter");
+        check(ExportProfiles.PointFileFilter.Contains("*.dxf"), "Both manual point dialogs offer DXF through the shared filter");
         // Facings 0, 1 and 2 are each checked, so destinations 5 and 6 must pass the caller's
         // facing through unchanged and never substitute their own.
         for (int defaultFacing = 0; defaultFacing < 3; defaultFacing++)

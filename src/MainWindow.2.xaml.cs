@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         if (_scene == null) return;
         // Choosing .ply offers three point-cloud formats. For any other extension, the filter is
         // built from the extension itself, for example ".stl" becomes "STL model|*.stl".
-        var dlg=new SaveFileDialog{Filter=extension==".ply"?"PLY point cloud|*.ply|XYZ point cloud|*.xyz|DXF 3D points|*.dxf":extension.Substring(1).ToUpperInvariant()+ " model|*"+extension, DefaultExt=extension, FileName="TalmeLor"+extension};
+        var dlg=new SaveFileDialog{Filter=extension==".ply"?ExportProfiles.PointFileFilter:extension.Substring(1).ToUpperInvariant()+ " model|*"+extension, DefaultExt=extension, FileName="TalmeLor"+extension};
         if(dlg.ShowDialog()!=true) return;
         // The format actually written comes from the chosen file name, which may differ from the
         // requested extension. It is remembered as the export format, and the project is marked

@@ -72,8 +72,8 @@ internal static class PhotoBandingTests
                 // Facing 0 keeps depth on Z; the other facings put portrait depth on Y, so only
                 // that coordinate may differ between the A and B files.
                 int axis = facing == 0 ? 2 : 1;
-                // Seven vertices are four portrait corners, the outlying vertex and three
-                // lettering vertices; a different count skips the loop and fails the check.
+                // Seven vertices are four portrait corners and three lettering vertices; the outlying
+                // vertex has no front triangle and is left out. A different count fails the check.
                 bool sameLateral = currentVertices.Length == 7 && referenceVertices.Length == 7;
                 // Vertices from index 4 on, and every coordinate except depth, must match exactly,
                 // so only portrait depth may change between the files.

@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Threading;
-
 namespace TalmeLor
 {
     /// <summary>

@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     {
         _photoReliefSlider = new Slider { Minimum = 0, Maximum = 0.6, Value = 0, TickFrequency = 0.01 };
         _cloudPoints = Array.Empty<CloudPoint>();
-        _view = "photo"; _backend = ""; _exportFormat = ".stl"; _zoom = 1;
+        _view = "photo"; _backend = AppDefaults.DefaultBackend; _exportFormat = AppDefaults.DefaultExportFormat; _zoom = 1;
         _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _saveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(45) };
         _undoMasks = new Stack<byte[]>(); _redoMasks = new Stack<byte[]>();

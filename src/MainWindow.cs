@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using KeepsakeColor = System.Windows.Media.Color;
 using Microsoft.Win32;
 
 namespace TalmeLor;
@@ -14,9 +13,9 @@ namespace TalmeLor;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Hidden slider that holds the photo relief value between 1.6 and 22. It starts at 8.8.
+    /// Holds the photo detail relief in mm, 0 to 0.6; the cloud workspace shows it through a mirror.
     /// </summary>
-    private readonly Slider _photoReliefSlider = new() { Minimum = 1.6, Maximum = 22, Value = 8.8, Visibility = Visibility.Collapsed };
+    private readonly Slider _photoReliefSlider;
     private bool _cloudWorkspaceReady, _cloudSyncingView, _cloudPending, _cloudSliderDragging;
     private TextBlock _cloudAiStatus;
     private Button _cloudAiButton;
@@ -29,17 +28,18 @@ public partial class MainWindow : Window
     private CloudPoint[] _cloudPoints;
 
     private bool _ready, _busy, _approved, _dirty, _loading;
-    private string _view = "Photo", _backend = AppPaths.DefaultBackend, _exportFormat = AppPaths.DefaultExportFormat;
+    private string _view, _backend, _exportFormat;
     private string? _projectPath;
-    private double _offsetX, _offsetY, _yaw, _pitch, _zoom = 0.8;
+    private double _offsetX, _offsetY, _yaw, _pitch, _zoom;
     private Point? _dragStart;
     private bool _movePortrait, _portraitFocus = true;
     private SceneData? _scene;
     /// <summary>
-    /// Refresh requests closer together than 70 ms are gathered into one redraw on the UI thread.
+    /// Refresh requests closer together than its interval are gathered into one redraw on the UI
+    /// thread; the cloud workspace sets that interval to 700 ms.
     /// </summary>
-    private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromMilliseconds(70) };
-    private readonly DispatcherTimer _saveTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly DispatcherTimer _refreshTimer;
+    private readonly DispatcherTimer _saveTimer;
     private string? _currentImagePath;
     private byte[]? _originalPixels, _mask;
     private int _pixelWidth, _pixelHeight, _stride;
@@ -47,8 +47,8 @@ public partial class MainWindow : Window
     /// Each entry is a full copy of the mask taken before an edit. Undo moves entries onto the redo
     /// stack.
     /// </summary>
-    private readonly Stack<byte[]> _undoMasks = new();
-    private readonly Stack<byte[]> _redoMasks = new();
+    private readonly Stack<byte[]> _undoMasks;
+    private readonly Stack<byte[]> _redoMasks;
     private BrushMode _brushMode = BrushMode.None;
     private bool _isPainting;
     private byte[]? _strokeStartMask;
@@ -67,8 +67,7 @@ public partial class MainWindow : Window
     private Slider CrystalWidthSlider = new(), CrystalHeightSlider = new(), CrystalDepthSlider = new();
     private Slider LocalContrastSlider = new(), HighlightSlider = new();
     private CheckBox RepairSpikesCheck = new(), SoftenRidgesCheck = new();
-    private readonly ComboBox _portraitMode = new()
-    { Items = { "Bust", "Half body", "Full body" }, Visibility = Visibility.Collapsed };
+    private readonly ComboBox _portraitMode;
     private TextBlock _exportFacing = new();
     private Button _photoEditorButton = new(), _undoPhotoButton = new();
     private TextBlock _licenseStatus = new();
@@ -76,29 +75,18 @@ public partial class MainWindow : Window
     private bool _crystalTonePreview;
     private ProjectSettings? _faceSettings;
     private TextBlock _faceStatus = new();
-    /// <summary>
-    /// Layer count is pinned to 1 because both Minimum and Maximum are 1. Spacing and tone are 0
-    /// unless set in code.
-    /// </summary>
-    private readonly Slider _layersSlider = new() { Minimum = 1, Maximum = 1, Value = 1, Visibility = Visibility.Collapsed },
-        _layerSpacingSlider = new() { Minimum = 0, Maximum = 640, Value = 0, Visibility = Visibility.Collapsed },
-        _layerToneSlider = new() { Minimum = 0, Maximum = 1, Value = 0, Visibility = Visibility.Collapsed };
-    private readonly CheckBox _staggerLayers = new() { Visibility = Visibility.Collapsed };
+    private readonly Slider _layersSlider, _layerSpacingSlider, _layerToneSlider;
+    private readonly CheckBox _staggerLayers;
     private TextBlock _depthQualityStatus = new();
-    private FrameworkElement? _qualityToneAnchor;
-    private readonly CheckBox _preserveDepthDetail = new() { Visibility = Visibility.Collapsed };
-    private readonly Slider _engravingPeakTone = new() { Minimum = 0.25, Maximum = 1, Value = 1, Visibility = Visibility.Collapsed },
-        _engravingGamma = new() { Minimum = 0.5, Maximum = 2, Value = 1, Visibility = Visibility.Collapsed };
-    private readonly CheckBox _nameBold = new() { Visibility = Visibility.Collapsed },
-        _nameItalic = new() { Visibility = Visibility.Collapsed },
-        _messageBold = new() { Visibility = Visibility.Collapsed },
-        _messageItalic = new() { Visibility = Visibility.Collapsed };
+    private readonly CheckBox _preserveDepthDetail;
+    private readonly Slider _engravingPeakTone, _engravingGamma;
+    private readonly CheckBox _nameBold, _nameItalic, _messageBold, _messageItalic;
     private TabItem? _textTab;
     private TextBox _nameSizeNumber = new();
     private TextBox _messageSizeNumber = new();
     private TextBlock _textModeNote = new();
     private TabControl _studioTabs = new();
-    private readonly List<Image> _quadImages = new();
+    private readonly List<Image> _quadImages;
 
     /// <summary>
     /// Exports the grayscale test bundle. Export rights are checked before any dialog opens, so an

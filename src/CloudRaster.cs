@@ -1,4 +1,3 @@
-using System.Windows.Media.Media3D;
 namespace TalmeLor;
 public static class CloudRaster{
  public static byte[] Render(System.Collections.Generic.IReadOnlyList<CloudPoint> points,int width,int height,double viewWidth,double yaw,double pitch,double spacing,double exposure,CloudPoint target=default,int textPointCount=0,bool softHighlights=false){
@@ -30,8 +29,8 @@ public static class CloudRaster{
   for(int i=0;i<light.Length;i++){
    // Alpha stops at 0.98, so even saturated pixels stay slightly see-through; soft highlights use
    // 1-exp so they approach that limit gradually.
-   const double InkR=202,InkG=222,InkB=243;double visible=softHighlights?1-Math.Exp(-light[i]*exposure):light[i]*exposure;byte v=(byte)Math.Round(255*Math.Clamp(visible,0,.98));
-   bgra[i*4]=(byte)InkB;bgra[i*4+1]=(byte)InkG;bgra[i*4+2]=(byte)InkR;bgra[i*4+3]=v;}
+   const byte InkR=202,InkG=222,InkB=243;double visible=softHighlights?1-Math.Exp(-light[i]*exposure):light[i]*exposure;byte v=(byte)Math.Round(255*Math.Clamp(visible,0,.98));
+   bgra[i*4]=InkB;bgra[i*4+1]=InkG;bgra[i*4+2]=InkR;bgra[i*4+3]=v;}
   return bgra;}
 }
 public readonly record struct CloudPoint(double X,double Y,double Z);

@@ -80,13 +80,13 @@ public sealed class DepthBrushSession
                     // smooths the subject while leaving background pixels
                     // out of the average.
                     double sum=0,weight=0;
-                    for(int ny=-2;ny<=2;ny++)for(int nx=-2;nx<=2;nx++)
+                    for(int dy=-2;dy<=2;dy++)for(int dx=-2;dx<=2;dx++)
                     {
-                        int nx0=x+nx,ny0=y+ny;
-                        if((uint)nx0<(uint)width&&(uint)ny0<(uint)height&&baseline.Mask[ny0*width+nx0]>=128)
+                        int nx=x+dx,ny=y+dy;
+                        if((uint)nx<(uint)width&&(uint)ny<(uint)height&&baseline.Mask[ny*width+nx]>=128)
                         {
-                            double w=Math.Exp(-(nx*nx+ny*ny)/4.0);
-                            sum+=Math.Clamp(baseline.Depth[ny0*width+nx0]+before[ny0*width+nx0],0,1)*w;weight+=w;
+                            double w=Math.Exp(-(dx*dx+dy*dy)/4.0);
+                            sum+=Math.Clamp(baseline.Depth[ny*width+nx]+before[ny*width+nx],0,1)*w;weight+=w;
                         }
                     }
                     // The centre pixel is always masked, so weight is never zero.

@@ -35,7 +35,7 @@ public sealed class DepthEditorWindow : Window
     {
         // The settings are cloned; the preview shows only the portrait points, so text layout
         // cannot hide the edits.
-        this.model=model;previewSettings=PortraitEnhancements.Clone(settings);previewSettings.Layout=0;
+        this.model=model;previewSettings=PortraitEnhancements.Clone(settings);previewSettings.Layout=LayoutMode.Portrait;
         Session=new DepthBrushSession(model,model.BrushEdits);
         // The depth view fits 520×640 and keeps the model's aspect.
         double scale=Math.Min(520.0/model.Width,640.0/model.Height);vw=Math.Max(1,(int)(model.Width*scale));vh=Math.Max(1,(int)(model.Height*scale));
@@ -58,8 +58,8 @@ public sealed class DepthEditorWindow : Window
         var middle=new DockPanel{Margin=new Thickness(0,0,12,0)};Grid.SetColumn(middle,1);grid.Children.Add(middle);
         var views=new StackPanel{Orientation=Orientation.Horizontal};DockPanel.SetDock(views,Dock.Top);middle.Children.Add(views);
         views.Children.Add(Label("CORRECTED POINT CLOUD  "));
-        foreach(var (name,y,p) in new[]{("Front",0.0,0.0),("Side",90.0,0.0),("3/4",28.0,12.0)})
-            views.Children.Add(Button(name,()=>{yaw=y;pitch=p;RenderCloud();}));
+        foreach(var (name,viewYaw,viewPitch) in new[]{("Front",0.0,0.0),("Side",90.0,0.0),("3/4",28.0,12.0)})
+            views.Children.Add(Button(name,()=>{yaw=viewYaw;pitch=viewPitch;RenderCloud();}));
         middle.Children.Add(new Border{Background=Brushes.Black,Child=cloudImage});
 
         var side=new StackPanel();var sideScroll=new ScrollViewer{Content=side,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};Grid.SetColumn(sideScroll,2);grid.Children.Add(sideScroll);

@@ -144,7 +144,7 @@ public static class DepthMeshGenerator
                 double u = w <= 1 ? 0 : x / (double)(w - 1) * widthMm;
                 double z = model.Depth[i] * maxDepthMm;
                 // Pre-increment makes the first vertex index 1, as OBJ requires.
-                int vi = ++next; vertexIndex[i] = vi;
+                vertexIndex[i] = ++next;
                 sb.AppendLine(FormattableString.Invariant($"v {u:0.######} {yy:0.######} {z:0.######}"));
             }
         }

@@ -104,15 +104,14 @@ namespace TalmeLor
 
         void PaintSegment(Point p)
         {
-            // Despite its name, this holds the radius: slider percent of view width divided by
-            // 200.
-            double diameter=brushSize.Value/200*vw; // radius, to photo width
+            // The brush radius in view pixels: slider percent of view width divided by 200.
+            double radius=brushSize.Value/200*vw;
             // Dabs are spaced a quarter of the radius apart and at least 1 view pixel apart. A 40
             // px move with a 20 px radius gives ceil(40/5)=8 dabs, so a fast drag leaves no gaps.
-            double d=(p-lastBrush).Length;int n=Math.Max(1,(int)Math.Ceiling(d/Math.Max(1,diameter*.25)));
+            double d=(p-lastBrush).Length;int n=Math.Max(1,(int)Math.Ceiling(d/Math.Max(1,radius*.25)));
             // Dab positions and radii are normalised to the view size. The Darken tool sends a
             // negative strength, and the Erase tool (index 3) sets the erase flag.
-            for(int i=1;i<=n;i++){Point x=lastBrush+(p-lastBrush)*(i/(double)n);brushes!.Dab(x.X/vw,x.Y/vh,diameter/vw,diameter/vh,(tool.SelectedIndex==2?-1:1)*strength.Value/100,mask,pw,ph,tool.SelectedIndex==3,hardness.Value/100);}
+            for(int i=1;i<=n;i++){Point dab=lastBrush+(p-lastBrush)*(i/(double)n);brushes!.Dab(dab.X/vw,dab.Y/vh,radius/vw,radius/vh,(tool.SelectedIndex==2?-1:1)*strength.Value/100,mask,pw,ph,tool.SelectedIndex==3,hardness.Value/100);}
             lastBrush=p;
             // Many dabs per mouse move share one delayed redraw; the timer refreshes once 100 ms
             // later.
@@ -135,13 +134,13 @@ namespace TalmeLor
 
         internal void BrushSmokeTest(string output, Action<bool,string> check)
         {
-            toolsTabs.SelectedIndex=1;var before=(float[])brushes!.Map.Clone();tool.SelectedIndex=2;
+            toolsTabs.SelectedIndex=1;var mapBefore=(float[])brushes!.Map.Clone();tool.SelectedIndex=2;
             lastBrush=new Point(vw*.51,vh*.47);brushes.Begin();PaintSegment(new Point(vw*.56,vh*.47));FinishBrush();Refresh();
-            check(!before.SequenceEqual(brushes.Map)&&undoBrush!.IsEnabled,"Face brush tool paints a darkening stroke and enables Undo");
-            var after=(float[])brushes.Map.Clone();brushes.Undo();UpdateBrushState();
-            check(before.SequenceEqual(brushes.Map)&&redoBrush!.IsEnabled,"Face brush Undo restores prior map in editor");
+            check(!mapBefore.SequenceEqual(brushes.Map)&&undoBrush!.IsEnabled,"Face brush tool paints a darkening stroke and enables Undo");
+            var mapAfter=(float[])brushes.Map.Clone();brushes.Undo();UpdateBrushState();
+            check(mapBefore.SequenceEqual(brushes.Map)&&redoBrush!.IsEnabled,"Face brush Undo restores prior map in editor");
             brushes.Redo();UpdateBrushState();Refresh();
-            check(after.SequenceEqual(Result.ToneBrush!),"Face brush Redo updates the settings returned by Apply");
+            check(mapAfter.SequenceEqual(Result.ToneBrush!),"Face brush Redo updates the settings returned by Apply");
             UpdateLayout();var image=new RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32);image.Render(this);PortraitStudio.SavePng(System.IO.Path.Combine(output,"face-tone-brushes.png"),image);
             brushes.Undo();UpdateBrushState();Refresh();
         }
@@ -370,8 +369,8 @@ namespace TalmeLor
             // move, so errors do not build up.
             var b=ovalBaseline;Result.FaceAspect=(double)vw/vh;
             if(ovalAction==-1){SetSelection(start.Value,p);return;}
-            // Wraps rotation into the range -180 to 180 degrees; a raw 190 becomes -170.
             if(ovalAction==9){Result.FaceX=Math.Clamp(b.FaceX+(p.X-start.Value.X)/vw,0,1);Result.FaceY=Math.Clamp(b.FaceY+(p.Y-start.Value.Y)/vh,0,1);}
+            // Wraps rotation into the range -180 to 180 degrees; a raw 190 becomes -170.
             else if(ovalAction==8){double a0=Math.Atan2(start.Value.Y-b.FaceY*vh,start.Value.X-b.FaceX*vw),a1=Math.Atan2(p.Y-b.FaceY*vh,p.X-b.FaceX*vw),deg=b.FaceRotation+(a1-a0)*180/Math.PI;Result.FaceRotation=((deg+180)%360+360)%360-180;}
             else
             {

@@ -197,7 +197,7 @@ public static class FlatPhoto
     public static ProjectSettings Settings(ProjectSettings s)
     {
         var flat=PortraitEnhancements.Clone(s);
-        flat.FlatPhoto=true;flat.Layout=0;flat.PortraitLayers=1;flat.PhotoDetailMm=0;
+        flat.FlatPhoto=true;flat.Layout=LayoutMode.Portrait;flat.PortraitLayers=1;flat.PhotoDetailMm=0;
         flat.SoftenDepthRidges=false;flat.RepairDepthSpikes=false;flat.DepthSmoothing=0;flat.InvertDepth=false;
         flat.DepthGamma=1;flat.DepthFar=0;flat.DepthNear=1;flat.DepthCurve=0;
         return flat;

@@ -1,5 +1,3 @@
-using System.Windows.Media.Media3D;
-
 namespace TalmeLor;
 
 /// <summary>Finite photographic depth cue: the difference between a tight luminance blur and a much

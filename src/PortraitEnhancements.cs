@@ -23,7 +23,7 @@ public static class PortraitEnhancements
             (s.FaceContrast,1.0,2.0),(s.FaceShadows,0.0,.5),(s.FaceHighlights,0.0,1.0),(s.LayerSpacing,.04,.3),
             (s.LayerTone,.5,2.5) })
             if (!double.IsFinite(v) || v < min || v > max) throw new InvalidDataException("Invalid face or portrait-layer setting.");
-        // The layer count is capped at 6, matching the candidate limit in GenerateLayers.
+        // The layer count is capped at 6.
         if (s.PortraitLayers < 1 || s.PortraitLayers > 6) throw new InvalidDataException("Choose between 1 and 6 portrait layers.");
     }
 
@@ -48,33 +48,33 @@ public static class PortraitEnhancements
         // Outside the mask, or with face tone off, the input tone is returned unchanged, including
         // values outside 0 to 1.
         if (weight == 0) return v;
-        double effected;
+        double toned;
         if (s.FaceSoftContrast)
         {
             double bright = Math.Pow(Math.Clamp(v, 0, 1), s.FaceContrast);
             double dark = Math.Pow(1 - Math.Clamp(v, 0, 1), s.FaceContrast);
             // This S-curve keeps 0.5 fixed and pushes tones away from it; a contrast of 1 leaves v
             // unchanged.
-            effected = bright / (bright + dark);
+            toned = bright / (bright + dark);
         }
-        else effected = Math.Clamp((v - .5) * s.FaceContrast + .5, 0, 1);
-        effected = Math.Pow(effected, 1 + s.FaceShadows * 2);
-        if (effected > .65)
+        else toned = Math.Clamp((v - .5) * s.FaceContrast + .5, 0, 1);
+        toned = Math.Pow(toned, 1 + s.FaceShadows * 2);
+        if (toned > .65)
         {
             // Above 0.65, values are compressed toward a ceiling of 1.0. FaceHighlights blends
             // between the original and the compressed value.
-            double top = .65 + .35 * (1 - Math.Exp(-(effected - .65) / .35));
-            effected += s.FaceHighlights * (top - effected);
+            double top = .65 + .35 * (1 - Math.Exp(-(toned - .65) / .35));
+            toned += s.FaceHighlights * (top - toned);
         }
-        if (s.FaceWhiteness > 0 && effected > .45)
+        if (s.FaceWhiteness > 0 && toned > .45)
         {
-            double k = 3 * s.FaceWhiteness, t = (effected - .45) / .55;
+            double k = 3 * s.FaceWhiteness, t = (toned - .45) / .55;
             // This softly caps tones above 0.45; for example, with a whiteness of 1 (k = 3), an
             // input of 1 becomes about 0.63.
-            effected = .45 + .55 * (1 - Math.Exp(-k * t)) / k;
+            toned = .45 + .55 * (1 - Math.Exp(-k * t)) / k;
         }
         // The effect is blended in by the face weight, so the mask edge shows no step.
-        return Math.Clamp(v + weight * (effected - v), 0, 1);
+        return Math.Clamp(v + weight * (toned - v), 0, 1);
     }
 
     public static List<Point3D> GenerateLayers(DepthMeshResult model, ProjectSettings s,
@@ -104,8 +104,8 @@ public static class PortraitEnhancements
                 double dv = s.StaggerLayers ? (layer % 3 - 1) * .18 : 0;
                 double imageX = minX + (column + .5 + du) * cropW / columns - .5;
                 double imageY = minY + (row + .5 + dv) * cropH / rows - .5;
-                int lumaIndex = Math.Clamp((int)Math.Round(imageY), 0, model.Height - 1) * model.Width + Math.Clamp((int)Math.Round(imageX), 0, model.Width - 1);
-                if (model.Mask[lumaIndex] < 128) continue;
+                int gridIndex = Math.Clamp((int)Math.Round(imageY), 0, model.Height - 1) * model.Width + Math.Clamp((int)Math.Round(imageX), 0, model.Width - 1);
+                if (model.Mask[gridIndex] < 128) continue;
                 double photoX = (imageX + .5) * photoWidth / model.Width - .5, photoY = (imageY + .5) * photoHeight / model.Height - .5;
                 int photoIndex = Math.Clamp((int)Math.Round(photoY), 0, photoHeight - 1) * photoWidth + Math.Clamp((int)Math.Round(photoX), 0, photoWidth - 1);
                 double tone = PortraitPoints.PhotoTone(photo, photoWidth, photoHeight, photoX, photoY, s);

@@ -98,11 +98,11 @@ public static class PortraitPoints
                 double adjusted = Math.Clamp(source[idx] + error[e], -.5, 1.5);
                 // Dot patterns threshold the raw tone and diffuse no error, so remainder is zero
                 // for them.
-                bool printLayer = settings.PointPattern == 0 ? adjusted >= .5 : source[idx] >= PortraitStudio.DotThreshold(column, row, settings.PointPattern);
-                double remainder = settings.PointPattern == 0 ? adjusted - (printLayer ? 1 : 0) : 0;
+                bool printDot = settings.PointPattern == 0 ? adjusted >= .5 : source[idx] >= PortraitStudio.DotThreshold(column, row, settings.PointPattern);
+                double remainder = settings.PointPattern == 0 ? adjusted - (printDot ? 1 : 0) : 0;
                 error[e + dir] += remainder * 7 / 16;
                 next[e - dir] += remainder * 3 / 16; next[e] += remainder * 5 / 16; next[e + dir] += remainder / 16;
-                if (!printLayer) continue;
+                if (!printDot) continue;
                 double x = minX + (column + .5) * cropW / cols - .5, y = minY + (row + .5) * cropH / rows - .5;
                 double d = Sample(model.Depth, model.Width, model.Height, x, y, model.Mask), plateDepth = depthOverride ?? settings.Depth;
                 // Z runs from -depth/2 + 0.25 up to +depth/2. The 0.25 keeps a margin at the back
@@ -115,7 +115,7 @@ public static class PortraitPoints
     }
     public static (byte[] Mask, float[] Depth, int Width, int Height) MeshGrid(byte[] mask, float[] depth, int w, int h, int maxEdge = 512)
     {
-        if (maxEdge < 2 || maxEdge > 1036) throw new ArgumentOutOfRangeException(nameof(maxEdge), "Mesh detail must be between 2 and 1036 pixels.");
+        if (maxEdge < 2 || maxEdge > DepthQuality.MaxEdge) throw new ArgumentOutOfRangeException(nameof(maxEdge), "Mesh detail must be between 2 and 1036 pixels.");
         if (w < 2 || h < 2 || mask.Length != checked(w * h) || depth.Length != mask.Length) throw new ArgumentException("Invalid depth grid dimensions.");
         double scale = Math.Min(1, (double)maxEdge / Math.Max(w, h));
         // Grids already within maxEdge are returned as the same arrays, not copies.

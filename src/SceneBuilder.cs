@@ -20,7 +20,7 @@ public static class SceneBuilder
         if (s.FlatPhoto) { model = FlatPhoto.Flatten(model); s = FlatPhoto.Settings(s); }
         // The brush edits are captured here, before FineTuning replaces the model, and are
         // reapplied after the depth passes.
-        var editAlpha = model.BrushEdits;
+        var brushEdits = model.BrushEdits;
         model = FineTuning.Depth(model, s);
         var scene = new SceneData();
         // These are the safe half-extents: half the crystal size minus the 3 mm margin.
@@ -29,8 +29,8 @@ public static class SceneBuilder
         // The relief depth is capped so that a 3 mm margin remains in front of and behind it.
         double portraitDepth = Math.Min(s.Depth, s.CrystalDepth - 6);
         double safeY = s.CrystalHeight / 2 - 3;
-        double y = safeY;
-        double ySnug = -safeY;
+        double topY = safeY;
+        double bottomY = -safeY;
         var lines = new List<(string Text, string Font, double Size, double Depth, int Pos, bool Bold, bool Italic)>();
         if (s.Layout >= 1 && !string.IsNullOrWhiteSpace(s.Name)) lines.Add((s.Name!, s.NameFont, s.NameSize, s.NameDepth, s.NamePosition, s.NameBold, s.NameItalic));
         if (s.Layout >= 2 && !string.IsNullOrWhiteSpace(s.Message)) lines.Add((s.Message!, s.MessageFont, s.MessageSize, s.MessageDepth, s.MessagePosition, s.MessageBold, s.MessageItalic));
@@ -49,12 +49,11 @@ public static class SceneBuilder
             double centerY;
             // Position 1 puts the line at the top. Every line uses up its height plus a 1.5 mm gap
             // in its band.
-            if (line.Pos == 1) { centerY = y - height / 2; y -= height + 1.5; }
-            else { centerY = ySnug + height / 2; ySnug += height + 1.5; }
-            // Text gets full luminance, so no point is thinned out.
-            var luma = Enumerable.Repeat(1f, lw * lh).ToArray();
-            var textMesh = GridSolid(cells, luma, lw, lh, width, height, line.Depth, 0, centerY, false, scene.Points, 0.3);
-            scene.Text.Add(textMesh);
+            if (line.Pos == 1) { centerY = topY - height / 2; topY -= height + 1.5; }
+            else { centerY = bottomY + height / 2; bottomY += height + 1.5; }
+            // Text is a flat solid: with relief off, GridSolid never reads these depth values.
+            var flatDepth = Enumerable.Repeat(1f, lw * lh).ToArray();
+            scene.Text.Add(GridSolid(cells, flatDepth, lw, lh, width, height, line.Depth, 0, centerY, false, scene.Points, 0.3));
         }
 
         int[] portraitIdx = Enumerable.Range(0, model.Mask.Length).Where(i => model.Mask[i] >= 128).ToArray();
@@ -65,14 +64,14 @@ public static class SceneBuilder
         int cropWidth = maxX - minX + 1, cropHeight = maxY - minY + 1;
         // This is the vertical room left between the top and bottom text bands, less 1 mm, and
         // never less than 2. The portrait must fit inside it.
-        double bottom = Math.Max(2, y - ySnug - 1);
+        double freeHeight = Math.Max(2, topY - bottomY - 1);
         if (s.FillPortrait)
         {
             // The aspect ratio is the usable width (crystal width minus the 3 mm margin on each
             // side) over the free height. For example, a crystal 50 wide with 60 free gives 44 /
             // 60 ≈ 0.733. A 300 × 300 crop is wider than that, so it is trimmed to round(300 ×
             // 0.733) = 220 columns, centred by moving minX 40 to the right.
-            double targetAspect = (s.CrystalWidth - 6.0) / bottom;
+            double targetAspect = (s.CrystalWidth - 6.0) / freeHeight;
             var cropAspect = (double)cropWidth / cropHeight;
             if (cropAspect > targetAspect)
             {
@@ -98,9 +97,9 @@ public static class SceneBuilder
             }
         // This is the millimetres per pixel that fits both the usable width and the free height.
         // Whichever is tighter wins. With 44 mm over 220 px and 60 mm over 300 px, both give 0.2.
-        double maxCm = Math.Min((s.CrystalWidth - 6.0) / cropWidth, bottom / cropHeight);
+        double mmPerPixel = Math.Min((s.CrystalWidth - 6.0) / cropWidth, freeHeight / cropHeight);
         // s.Width and s.Height are applied as percentages of that fitted size.
-        double cropWidthMm = cropWidth * maxCm * s.Width / 100.0, cropHeightMm = cropHeight * maxCm * s.Height / 100.0;
+        double cropWidthMm = cropWidth * mmPerPixel * s.Width / 100.0, cropHeightMm = cropHeight * mmPerPixel * s.Height / 100.0;
         if (s.SoftenDepthRidges)
         {
             model = DepthRidges.Apply(model, cropWidthMm / cropWidth, cropHeightMm / cropHeight, portraitDepth);
@@ -110,7 +109,7 @@ public static class SceneBuilder
                     depth[yy * cropWidth + xx] = model.Depth[(minY + yy) * model.Width + minX + xx];
         }
         model = PhotoDepthDetail.Apply(model, s.PhotoDetailMm, portraitDepth);
-        model = DepthEditing.Apply(model, editAlpha);
+        model = DepthEditing.Apply(model, brushEdits);
         // Detail and brush edits replace the model again, so the crop must be refreshed last,
         // before meshing.
         for (var yy = 0; yy < cropHeight; yy++)
@@ -123,22 +122,22 @@ public static class SceneBuilder
         double zCenter = Math.Clamp(s.OffsetZ, -portraitSafeZ, portraitSafeZ);
         // The portrait centre is limited so that the portrait stays between the text bands. The
         // default position is midway between them, plus OffsetY.
-        double portraitYMin = ySnug + cropHeightMm / 2, portraitYMax = y - cropHeightMm / 2;
+        double portraitYMin = bottomY + cropHeightMm / 2, portraitYMax = topY - cropHeightMm / 2;
         if (portraitYMin > portraitYMax) throw new InvalidOperationException("The layout exceeds the 3 mm safe margin. Reduce text size or portrait depth.");
-        double portraitXset = Math.Clamp(s.OffsetX, -portraitSafeX, portraitSafeX);
-        double portraitYset = Math.Clamp((ySnug + y) / 2 + s.OffsetY, portraitYMin, portraitYMax);
-        scene.PortraitCenter = new(portraitXset, portraitYset, zCenter);
+        double portraitX = Math.Clamp(s.OffsetX, -portraitSafeX, portraitSafeX);
+        double portraitY = Math.Clamp((bottomY + topY) / 2 + s.OffsetY, portraitYMin, portraitYMax);
+        scene.PortraitCenter = new(portraitX, portraitY, zCenter);
         scene.PortraitWidth = cropWidthMm;
         scene.PortraitHeight = cropHeightMm;
         double sp = PortraitPoints.Spacing(s);
-        var portraitGrid = PortraitPoints.MeshGrid(crop, depth, cropWidth, cropHeight, s.PreserveDepthDetail ? 1036 : 512);
+        var portraitGrid = PortraitPoints.MeshGrid(crop, depth, cropWidth, cropHeight, s.PreserveDepthDetail ? DepthQuality.MaxEdge : 512);
         scene.Portrait.Add(GridSolid(portraitGrid.Mask, portraitGrid.Depth, portraitGrid.Width, portraitGrid.Height,
-            cropWidthMm, cropHeightMm, portraitDepth, portraitXset, portraitYset, true, scene.Points, sp, null, false));
-        scene.Texture = PortraitTexture.Create(model, s, scene.Portrait, minX, minY, cropWidth, cropHeight, cropWidthMm, cropHeightMm, portraitXset, portraitYset);
+            cropWidthMm, cropHeightMm, portraitDepth, portraitX, portraitY, true, scene.Points, sp, null, false));
+        scene.Texture = PortraitTexture.Create(model, s, scene.Portrait, minX, minY, cropWidth, cropHeight, cropWidthMm, cropHeightMm, portraitX, portraitY);
         // This count marks where text points end. Only points added after this index are moved by
         // zCenter below, so the text stays at Z 0.
         scene.TextPointCount = scene.Points.Count;
-        scene.Points.AddRange(PortraitPoints.Generate(model, s, minX, minY, cropWidth, cropHeight, cropWidthMm, cropHeightMm, portraitXset, portraitYset, portraitDepth));
+        scene.Points.AddRange(PortraitPoints.Generate(model, s, minX, minY, cropWidth, cropHeight, cropWidthMm, cropHeightMm, portraitX, portraitY, portraitDepth));
         // The portrait mesh is built centred on Z 0 and shifted to the clamped depth offset
         // afterwards.
         for (var i = 0; i < scene.Portrait.Vertices.Count; i++) scene.Portrait.Vertices[i] += new Vector3D(0, 0, zCenter);
@@ -165,7 +164,7 @@ public static class SceneBuilder
         if (scene.Portrait.Vertices.Concat(scene.Text.Vertices).Any(p => !double.IsFinite(p.X + p.Y + p.Z) || Math.Abs(p.X) > safeX + .001
             || Math.Abs(p.Y) > s.CrystalHeight / 2 - 2.999 || Math.Abs(p.Z) > safeZ + .001))
             throw new InvalidOperationException("The layout exceeds the 3 mm safe margin. Reduce text size or portrait depth.");
-        scene.Summary = $"{PortraitStudio.Patterns[s.PointPattern]} · {scene.Points.Count:N0} points · spacing {sp:0.000} mm · portrait {cropWidthMm:0.0} × {cropHeightMm:0.0} × {portraitDepth:0.0} mm\nPosition X {portraitXset:0.0}, Y {portraitYset:0.0}, Z {zCenter:0.0} mm (fitted to safe area)";
+        scene.Summary = $"{PortraitStudio.Patterns[s.PointPattern]} · {scene.Points.Count:N0} points · spacing {sp:0.000} mm · portrait {cropWidthMm:0.0} × {cropHeightMm:0.0} × {portraitDepth:0.0} mm\nPosition X {portraitX:0.0}, Y {portraitY:0.0}, Z {zCenter:0.0} mm (fitted to safe area)";
         if (s.FlatPhoto)
             scene.Summary = $"Flat grayscale photo • {scene.Points.Count:N0} points • {cropWidthMm:0.0} × {cropHeightMm:0.0} mm • zero relief. Plane at preview Z={zCenter:0.0} mm. No added 3D text or portrait layers.";
         if (s.PortraitLayers > 1) scene.Summary += $"\nPortrait layers: {s.PortraitLayers}, separation {s.LayerSpacing:0.00} mm, tone {s.LayerTone:0.00}, stagger {s.StaggerLayers}. PLY/XYZ/DXF only.";

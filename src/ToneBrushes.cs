@@ -19,9 +19,9 @@ public static class ToneBrushes
     // fx=127.5, which blends cells 127 and 128 equally.
     double fx=Math.Clamp(x*Size-.5,0,Size-1),fy=Math.Clamp(y*Size-.5,0,Size-1);
     int x0=(int)fx,y0=(int)fy,x1=Math.Min(Size-1,x0+1),y1=Math.Min(Size-1,y0+1);
-    double px=fx-x0,py=fy-y0;
-    double amount=(1-py)*((1-px)*map[y0*Size+x0]+px*map[y0*Size+x1])+
-      py*((1-px)*map[y1*Size+x0]+px*map[y1*Size+x1]);
+    double tx=fx-x0,ty=fy-y0;
+    double amount=(1-ty)*((1-tx)*map[y0*Size+x0]+tx*map[y0*Size+x1])+
+      ty*((1-tx)*map[y1*Size+x0]+tx*map[y1*Size+x1]);
     // A positive amount moves the value toward 1, and a negative one scales it toward 0. For
     // example, a value of 0.4 with amount 0.5 becomes 0.7; with amount -0.5 it becomes 0.2.
     return Math.Clamp(amount>=0?value+(1-value)*amount:value*(1+amount),0,1);

@@ -60,7 +60,7 @@ public static class BandingComparison
     static string Report(SceneData current, SceneData flat, ProjectSettings settings, double plane, double span, string hash)
     {
         var b = new System.Text.StringBuilder();
-        b.AppendLine("Keepsakes3d 0.33.1 — matched Photo OBJ banding comparison"); b.AppendLine();
+        b.AppendLine($"Keepsakes3d {AppVersion.Current} — matched Photo OBJ banding comparison"); b.AppendLine();
         b.AppendLine("Extract the entire ZIP before importing either OBJ. Keep each OBJ beside its MTL and PNG.");
         b.AppendLine("A-current-surface keeps the current portrait depth. B-flat-depth-reference uses the same portrait silhouette, triangles, UV mapping and exact photo pixels on one plane. Lettering is identical in both files.");
         b.AppendLine("Only portrait depth coordinates and the corresponding surface normals differ. No noise, extra smoothing, tone change, mirrored facing, point jitter or laser commands were added.");

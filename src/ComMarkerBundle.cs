@@ -40,8 +40,8 @@ public static class ComMarkerFlatPhoto
         {
             // Height is spread linearly across a 0.3 mm depth span around the centre, from -0.15
             // at one edge to +0.15 at the other.
-            double value=sign*DepthSpanMm*((original?p.Y:p.Z)-center)/(max-min);
-            output.Portrait.Vertices.Add(original?new Point3D(p.X,p.Y,p.Z+value):new Point3D(p.X,p.Y+value,p.Z));
+            double tilt=sign*DepthSpanMm*((original?p.Y:p.Z)-center)/(max-min);
+            output.Portrait.Vertices.Add(original?new Point3D(p.X,p.Y,p.Z+tilt):new Point3D(p.X,p.Y+tilt,p.Z));
         }
         // The tilted photo must stay 3 mm inside each crystal face; for example a 40 mm deep
         // crystal allows ±17 mm.

@@ -75,15 +75,15 @@ public static class ExportProfiles
     }
 
     /// <summary>
-    /// Orientation happens before the Photo OBJ flattening and before the note is built, so the
-    /// note's bounds describe the coordinates actually written.
+    /// Orientation happens before the ComMarker flat-photo tilt and before the note is built, so
+    /// the note's bounds describe the coordinates actually written.
     /// </summary>
     public static void Write(string path, SceneData source, ProjectSettings settings)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
         var scene = Orient(source, settings.ExportOrientation);
-        // The ComMarker flat-photo adjustment is applied only to OBJ output, whatever machine
-        // profile is selected.
+        // The ComMarker flat-photo adjustment is tried only for OBJ output; Apply itself limits it
+        // to the ComMarker profile.
         if (extension == ".obj") scene = ComMarkerFlatPhoto.Apply(scene, settings);
         MeshExport.Write(path, scene);
         File.WriteAllText(path + ".setup.txt", Note(settings, scene, extension));
@@ -134,8 +134,7 @@ public static class ExportProfiles
             DepthQualitySummary = source.DepthQualitySummary,
             Texture = source.Texture
         };
-        // Portrait and Text are rotated separately so each mesh keeps its own index base; the test
-        // data builds them with separate indices.
+        // Portrait and Text are rotated separately so each mesh keeps its own index base.
         reorienter.CopyMesh(source.Portrait, result.Portrait);
         reorienter.CopyMesh(source.Text, result.Text);
         result.Points.AddRange(source.Points.Select(reorienter.Rotate));
@@ -153,11 +152,11 @@ public static class ExportProfiles
             throw new ArgumentException("Choose OBJ, STL, GLB, PLY, XYZ or DXF for the export report.", nameof(format));
         // A textured Photo OBJ needs both the OBJ extension and a texture; an OBJ without a
         // texture gets the plain shape-only wording.
-        var mesh = extension == ".obj" && scene.Texture != null;
+        var photoObj = extension == ".obj" && scene.Texture != null;
         var points = extension is ".ply" or ".xyz" or ".dxf";
         var note = new StringBuilder();
-        note.AppendLine("Keepsakes3d 0.33.1 — file handoff");
-        note.AppendLine("Format: " + (mesh && extension == ".obj"
+        note.AppendLine($"Keepsakes3d {AppVersion.Current} — file handoff");
+        note.AppendLine("Format: " + (photoObj
             ? "Photo OBJ with MTL and PNG"
             : extension[1..].ToUpperInvariant()));
         note.AppendLine("Units: millimeters. Coordinates are relative to the crystal origin.");
@@ -181,11 +180,11 @@ public static class ExportProfiles
         {
             List<Point3D> exported;
             int triangles;
-            if (mesh)
+            if (photoObj)
             {
                 var texture = scene.Texture!;
                 // Only vertices referenced by the front triangles are counted, each once, followed
-                // by all lettering vertices. In the test, front vertices 0 to 3 plus 3 lettering
+                // by all lettering vertices. For example, front vertices 0 to 3 plus 3 lettering
                 // vertices give 7, and (6+3)/3 gives 3 triangles.
                 exported = texture.FrontIndices.Distinct().Order()
                     .Select(i => scene.Portrait.Vertices[i])
@@ -200,8 +199,8 @@ public static class ExportProfiles
             else
             {
                 var combined = scene.Combined;
-                // STL counts only referenced vertices, so stray vertices such as the test's
-                // (999,999,999) are left out. Other formats count every combined vertex.
+                // STL counts only referenced vertices, so stray unreferenced vertices are left out.
+                // Other formats count every combined vertex.
                 exported = extension == ".stl"
                     ? combined.Indices.Distinct().Select(i => combined.Vertices[i]).ToList()
                     : combined.Vertices;
@@ -216,16 +215,16 @@ public static class ExportProfiles
         }
         // The compatibility wording is used only when the front surface's depth extent measures
         // 0.30 mm, as produced by the flat-photo OBJ step.
-        if (s.FlatPhoto) note.AppendLine(mesh && s.MachineProfile == 0 && HasFlatCompatibilitySpan(scene, s)
+        if (s.FlatPhoto) note.AppendLine(photoObj && s.MachineProfile == MachineProfile.ComMarkerB4 && HasFlatCompatibilitySpan(scene, s)
             ? "Flat photo — ComMarker compatibility: a flat plane with a shallow tilt giving 0.30 mm depth extent. Front-view size and texture are unchanged; no back surface, extra photo layers or facial relief. Preview conversion worked in the user test; physical engraving quality is not verified."
             : "Flat photo: one zero-relief plane, no added 3D text. Zero thickness is intentional; receiving software still needs verification. Do not infer file placement from the preview camera.");
         note.AppendLine(FormattableString.Invariant($"Final output tones: white limit {s.EngravingPeakTone:0.##}, midtones {s.EngravingGamma:0.##}. These are image/density controls, not measured crystal brightness."));
         if (scene.DepthQualitySummary.Length > 0) note.AppendLine(scene.DepthQualitySummary);
         // The limit depends only on PreserveDepthDetail: 1036 pixels when it is set, otherwise
         // 512.
-        note.AppendLine($"Mesh depth-detail limit: {(s.PreserveDepthDetail ? 1036 : 512)} pixels on the longest edge; limited by the available depth grid.");
+        note.AppendLine($"Mesh depth-detail limit: {(s.PreserveDepthDetail ? DepthQuality.MaxEdge : 512)} pixels on the longest edge; limited by the available depth grid.");
         note.AppendLine("No power, speed, focus or laser pulse commands are included.");
-        note.AppendLine(MachineNote(s.MachineProfile, extension, mesh));
+        note.AppendLine(MachineNote(s.MachineProfile, extension, photoObj));
         return note.ToString();
     }
 
@@ -240,7 +239,7 @@ public static class ExportProfiles
             ? scene.Portrait.Vertices[i].Z
             : scene.Portrait.Vertices[i].Y).ToArray();
         // Tolerance of 1e-5 mm allows for floating-point rounding in the 0.3 mm tilt.
-        return Math.Abs(values.Max() - values.Min() - 0.3) < 1e-5;
+        return Math.Abs(values.Max() - values.Min() - ComMarkerFlatPhoto.DepthSpanMm) < 1e-5;
     }
 
     private static string Bounds(IReadOnlyList<Point3D> vertices)
@@ -250,7 +249,7 @@ public static class ExportProfiles
         var minX = vertices.Min(p => p.X); var maxX = vertices.Max(p => p.X);
         var minY = vertices.Min(p => p.Y); var maxY = vertices.Max(p => p.Y);
         var minZ = vertices.Min(p => p.Z); var maxZ = vertices.Max(p => p.Z);
-        return FormattableString.Invariant($"Exported bounds X: {minX:0.######} to {maxX:0.######}; Y: {minY:0.######} to {maxY:0.######}; Z: {minZ:0.######} to {maxZ:0.######} mm.{'\n'}Exported size X x Y x Z: {maxX - minX:0.######} x {maxY - minY:0.######} x {maxZ - minZ:0.######} mm.");
+        return FormattableString.Invariant($"Exported bounds X: {minX:0.######} to {maxX:0.######}; Y: {minY:0.######} to {maxY:0.######}; Z: {minZ:0.######} to {maxZ:0.######} mm.\nExported size X x Y x Z: {maxX - minX:0.######} x {maxY - minY:0.######} x {maxZ - minZ:0.######} mm.");
     }
 
     /// <summary>
@@ -259,16 +258,16 @@ public static class ExportProfiles
     /// </summary>
     private static string MachineNote(int profile, string extension, bool photoObj)
     {
-        if (profile == 0 && photoObj) return "ComMarker Omni X / XE: keep the OBJ, MTL and PNG together. Import the OBJ with Texture Image enabled, confirm the photograph loads, verify dimensions and file facing, and inspect ComMarker's generated-point preview. ComMarker creates its own points from this mesh and texture; Keepsakes3d's point preview is not a prediction of those points. This export still needs verification in your receiving software and on hardware.\nReference: https://blog.commarker.com/archives/55550";
+        if (profile == MachineProfile.ComMarkerB4 && photoObj) return "ComMarker Omni X / XE: keep the OBJ, MTL and PNG together. Import the OBJ with Texture Image enabled, confirm the photograph loads, verify dimensions and file facing, and inspect ComMarker's generated-point preview. ComMarker creates its own points from this mesh and texture; Keepsakes3d's point preview is not a prediction of those points. This export still needs verification in your receiving software and on hardware.\nReference: https://blog.commarker.com/archives/55550";
         // The "is" pattern binds tighter than &&, so this applies only when profile 0 is combined
         // with a point extension.
-        if (profile == 0 && extension is ".ply" or ".xyz" or ".dxf") return "ComMarker: support for this point-file format must be confirmed in your software version. This is not the Photo OBJ workflow. Verify the imported point count, dimensions and orientation before processing; hardware compatibility is not established.";
+        if (profile == MachineProfile.ComMarkerB4 && extension is ".ply" or ".xyz" or ".dxf") return "ComMarker: support for this point-file format must be confirmed in your software version. This is not the Photo OBJ workflow. Verify the imported point count, dimensions and orientation before processing; hardware compatibility is not established.";
         if (profile == 1 && extension == ".ply") return "xTool F2 Ultra UV: use Inner Engraving in xTool Studio, import this PLY and inspect the point cloud. Verify original dimensions and orientation before processing. Material setup and laser parameters are configured in xTool Studio. File-type support is documented; this specific export has not been hardware-tested.\nReference: https://support.xtool.com/article/2716";
-        if (profile == 6 && photoObj) return "Sculpfun V5 / SGD Laser: test this Photo OBJ in SGD Laser's crystal inner-engraving workspace. Keep OBJ, MTL and PNG together and confirm the photo texture loads. Check the reported dimensions, upright direction and which side faces the viewer; this profile retains your selected facing. SGD Laser generates its own points from the model and texture. Its point spacing is separate from Keepsakes3d's point-cloud spacing. This exact export and facing have not been verified in SGD Laser or on a V5. Use the manufacturer's crystal workflow and lens guidance; no laser settings are supplied.\nReferences: https://wiki.sculpfun.com/?p=558 and https://wiki.sculpfun.com/?p=1043";
-        if (profile == 6 && extension == ".stl") return "Sculpfun documents STL import in SGD Laser's crystal workflow. This STL carries shape only, without the grayscale photo. Check scale and facing in SGD Laser; this export is not hardware-tested.\nReference: https://wiki.sculpfun.com/?p=558";
+        if (profile == SculpfunV5Profile && photoObj) return "Sculpfun V5 / SGD Laser: test this Photo OBJ in SGD Laser's crystal inner-engraving workspace. Keep OBJ, MTL and PNG together and confirm the photo texture loads. Check the reported dimensions, upright direction and which side faces the viewer; this profile retains your selected facing. SGD Laser generates its own points from the model and texture. Its point spacing is separate from Keepsakes3d's point-cloud spacing. This exact export and facing have not been verified in SGD Laser or on a V5. Use the manufacturer's crystal workflow and lens guidance; no laser settings are supplied.\nReferences: https://wiki.sculpfun.com/?p=558 and https://wiki.sculpfun.com/?p=1043";
+        if (profile == SculpfunV5Profile && extension == ".stl") return "Sculpfun documents STL import in SGD Laser's crystal workflow. This STL carries shape only, without the grayscale photo. Check scale and facing in SGD Laser; this export is not hardware-tested.\nReference: https://wiki.sculpfun.com/?p=558";
         // Every remaining profile 6 format, such as PLY, XYZ or DXF, gets this unconfirmed-support
         // note.
-        if (profile == 6) return "Sculpfun V5: support for this format as a 3D point cloud in SGD Laser's crystal workspace is not confirmed. General DXF or image import support does not establish subsurface point-cloud support. Use the documented OBJ/STL workflow for import evaluation; this export does not contain laser commands.";
+        if (profile == SculpfunV5Profile) return "Sculpfun V5: support for this format as a 3D point cloud in SGD Laser's crystal workspace is not confirmed. General DXF or image import support does not establish subsurface point-cloud support. Use the documented OBJ/STL workflow for import evaluation; this export does not contain laser commands.";
         return "The receiving application must support this file format and the intended subsurface engraving workflow. Verify file dimensions, orientation and generated points before processing. Selecting a machine profile does not add missing texture or convert the file into a machine job; compatibility with your setup still needs verification.";
     }
 }

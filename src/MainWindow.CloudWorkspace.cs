@@ -11,7 +11,7 @@ public partial class MainWindow
   // The window size is clamped between the minimum and the work area, capped at 1480 x 900.
   // Math.Max is applied last, so the minimum wins on small screens. A 1366 x 768 work area gives
   // 1366 x 768, while a 1024-wide one still gives 1100.
-  Title="Keepsakes3d • v0.33.1";MinWidth=1100;MinHeight=700;Width=Math.Max(MinWidth,Math.Min(1480,SystemParameters.WorkArea.Width));Height=Math.Max(MinHeight,Math.Min(900,SystemParameters.WorkArea.Height));Background=CloudBack;
+  Title="Keepsakes3d • v"+AppVersion.Current;MinWidth=1100;MinHeight=700;Width=Math.Max(MinWidth,Math.Min(1480,SystemParameters.WorkArea.Width));Height=Math.Max(MinHeight,Math.Min(900,SystemParameters.WorkArea.Height));Background=CloudBack;
   // A WPF element can have only one parent, so each element from the markup is detached before it
   // is placed in the new layout. This has to happen before Content is replaced, while the old tree
   // still holds them.

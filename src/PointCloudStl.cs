@@ -39,8 +39,7 @@ public static class PointCloudStl
         }
         // The 80-byte header is left all zero; readers take the triangle count from the next
         // field.
-        byte[] header = new byte[80];
-        writer.Write(header);
+        writer.Write(new byte[80]);
         writer.Write(triangles);
         foreach (Point3D point in points)
         {
@@ -68,10 +67,10 @@ public static class PointCloudStl
     public static string Note(SceneData scene, ProjectSettings settings)
     {
         var note = new StringBuilder();
-        note.AppendLine("Keepsakes3d 0.33.1 — experimental ComMarker point-cloud STL");
+        note.AppendLine($"Keepsakes3d {AppVersion.Current} — experimental ComMarker point-cloud STL");
         // The count is computed in long, so it matches the uint total in Write without overflowing
         // int.
-        note.AppendLine($"Intended engraving points: {scene.Points.Count}. STL triangle records: {checked(scene.Points.Count * 2L)} (two identical records per point).");
+        note.AppendLine($"Intended engraving points: {scene.Points.Count}. STL triangle records: {checked(scene.Points.Count * (long)RecordsPerPoint)} (two identical records per point).");
         note.AppendLine("This is a triangle-centroid compatibility encoding, not a connected portrait surface. Each stamp is 0.01 x 0.01 mm and has clockwise vertex order and a unit-length -Z normal, matching the supplied Lumepoint point-only reference. Intended dots are the stamp centroids; the paired records must not become two laser hits.");
         note.AppendLine("No Lumepoint engine, model or code is included. Keepsakes3d generates the points and independently writes this interchange file.");
         note.AppendLine();
@@ -130,11 +129,11 @@ public static class PointRasterizer
         var energy = new float[width * height];
         // The blur radius grows with the on-screen dot pitch and is kept between 0.75 and 2.2
         // pixels. The kernel then reaches twice that radius, rounded up.
-        double portraitRadius = Math.Clamp(spacing * scale * 0.7, 0.75, 2.2);
+        double blurRadius = Math.Clamp(spacing * scale * 0.7, 0.75, 2.2);
         // Dot weight follows the squared on-screen pitch, so the preview density does not depend
         // on zoom.
-        double portraitPoint = Math.Clamp(spacing * scale * spacing * scale * 0.72, 0.001, 7.0);
-        int radius = (int)Math.Ceiling(portraitRadius * 2);
+        double portraitWeight = Math.Clamp(spacing * scale * spacing * scale * 0.72, 0.001, 7.0);
+        int radius = (int)Math.Ceiling(blurRadius * 2);
         for (int index = 0; index < points.Count; index++)
         {
             Vector3D offset = points[index] - target;
@@ -142,9 +141,9 @@ public static class PointRasterizer
             double y = height / 2.0 - Vector3D.DotProduct(offset, up) * scale;
             // The first textPointCount points are lettering and get a weight independent of
             // spacing.
-            double dotPoint = index < textPointCount
+            double dotWeight = index < textPointCount
                 ? Math.Clamp(0.09 * scale * scale * 0.28, 0.001, 7)
-                : portraitPoint;
+                : portraitWeight;
             // Dots whose kernel lies wholly outside the image are skipped. Partly visible dots are
             // still spread inside the bounds.
             if (x < -radius || y < -radius || x > width + radius || y > height + radius) continue;
@@ -153,9 +152,9 @@ public static class PointRasterizer
                 for (int column = Math.Max(0, centerX - radius); column <= Math.Min(width - 1, centerX + radius); column++)
                 {
                     double dx = column + 0.5 - x, dy = row + 0.5 - y;
-                    // This is a normalized 2D Gaussian, so each dot adds about dotPoint in total
+                    // This is a normalized 2D Gaussian, so each dot adds about dotWeight in total
                     // before edge clipping.
-                    energy[row * width + column] += (float)(dotPoint * Math.Exp(-(dx * dx + dy * dy) / (2 * portraitRadius * portraitRadius)) / (2 * Math.PI * portraitRadius * portraitRadius));
+                    energy[row * width + column] += (float)(dotWeight * Math.Exp(-(dx * dx + dy * dy) / (2 * blurRadius * blurRadius)) / (2 * Math.PI * blurRadius * blurRadius));
                 }
         }
         var pixels = new byte[width * height * 4];

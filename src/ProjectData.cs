@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Media.Media3D;
-
 namespace TalmeLor;
 
 /// <summary>

@@ -33,7 +33,7 @@ public static class ProjectFile
                     // Load.
                     envelope.Version = data.Settings.PreserveDepthDetail || data.Settings.EngravingPeakTone != 1 || data.Settings.EngravingGamma != 1
                         || data.Depth?.Width > 1000 || data.Depth?.Height > 1000 ? 11
-                        : data.Settings.MachineProfile >= 5 || string.Equals(data.Settings.ExportFormat, ".dxf", StringComparison.OrdinalIgnoreCase) ? 10
+                        : data.Settings.MachineProfile >= ExportProfiles.DxfProfile || string.Equals(data.Settings.ExportFormat, ".dxf", StringComparison.OrdinalIgnoreCase) ? 10
                         : data.Settings.NameBold || data.Settings.NameItalic || data.Settings.MessageBold || data.Settings.MessageItalic ? 9
                         : data.Settings.FaceSoftContrast || data.Settings.FaceRotation != 0 || data.Settings.FaceFeather != 0.3 || data.Settings.FaceWhiteness != 0 ? 8
                         : data.Settings.FlatPhoto || data.Settings.ExportOrientation == 2 ? 7
@@ -166,7 +166,7 @@ public static class ProjectFile
                 int depthWidth = reader.ReadInt32(), depthHeight = reader.ReadInt32();
                 // The bounds keep the grid products small: 1036 * 1036 = 1,073,296 cells, with
                 // four preview bytes each, well within int range.
-                if (depthWidth is < 2 or > 1036 || depthHeight is < 2 or > 1036) throw new InvalidDataException("Invalid depth grid.");
+                if (depthWidth is < 2 or > DepthQuality.MaxEdge || depthHeight is < 2 or > DepthQuality.MaxEdge) throw new InvalidDataException("Invalid depth grid.");
                 byte[] depthMask = reader.ReadBytes(depthWidth * depthHeight);
                 // ReadBytes returns fewer bytes at end of stream instead of throwing, so the
                 // length has to be checked here.
@@ -216,7 +216,6 @@ public static class ProjectFile
 
 /// <summary>ProjectSettings.Layout values: LayoutCombo index 0 is the portrait alone.</summary>
 public static class LayoutMode { public const int Portrait = 0; }
-public static class PortraitLayout { public const int Upright = LayoutMode.Portrait; }
 
 public sealed class ProjectSettings
 {

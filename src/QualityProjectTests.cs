@@ -58,7 +58,7 @@ internal static class QualityProjectTests
         // visibly flattens it.
         for (int r = 0; r < 8; r++) for (int c = 0; c < 1036; c++) feature[r * 1036 + c] = (float)(0.5 + 0.08 * Math.Sin(2 * Math.PI * c / 8));
         var metricResult = new DepthMeshResult { Width = 1036, Height = 8, Mask = mask, Depth = feature, PreviewBgra = preview };
-        var metricSettings = new ProjectSettings { Layout = PortraitLayout.Upright, PointSpacing = 0.5, PreserveDepthDetail = true };
+        var metricSettings = new ProjectSettings { Layout = LayoutMode.Portrait, PointSpacing = 0.5, PreserveDepthDetail = true };
         var retained = SceneBuilder.Build(metricResult, metricSettings);
         metricSettings.PreserveDepthDetail = false;
         var compactRecord = SceneBuilder.Build(metricResult, metricSettings);
@@ -92,7 +92,7 @@ internal static class QualityProjectTests
             depth[r * size + c] = (float)(0.25 + 0.55 * (1 - 0.35 * (x * x + y * y)));
         }
         var result = new DepthMeshResult { Width = size, Height = size, Mask = mask, Depth = depth, PreviewBgra = new byte[count * 4] };
-        var settings = new ProjectSettings { Layout = PortraitLayout.Upright, PointSpacing = 0.5, PreserveDepthDetail = true };
+        var settings = new ProjectSettings { Layout = LayoutMode.Portrait, PointSpacing = 0.5, PreserveDepthDetail = true };
         // Collecting twice with finalizers in between settles the heap so the working-set baseline
         // is comparable between runs.
         GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();

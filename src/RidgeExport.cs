@@ -66,7 +66,7 @@ public static class RidgeExport
         foreach (var line in lines)
         {
             if (line.StartsWith("v ")) { var p = positions[v++]; writer.WriteLine(FormattableString.Invariant($"v {p.X:F6} {p.Y:F6} {p.Z:F6}")); }
-            else if (line.StartsWith("vn ")) { var p = normals[n++]; writer.WriteLine(FormattableString.Invariant($"vn {p.X:F9} {p.Y:F9} {p.Z:F9}")); }
+            else if (line.StartsWith("vn ")) { var normal = normals[n++]; writer.WriteLine(FormattableString.Invariant($"vn {normal.X:F9} {normal.Y:F9} {normal.Z:F9}")); }
             else writer.WriteLine(line);
         }
     }

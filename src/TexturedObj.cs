@@ -24,30 +24,30 @@ public static class TexturedObj
         var id = Guid.NewGuid().ToString("N");
         var imageName = $"photo_{id}.png";
         var materialName = $"materials_{id}.mtl";
-        var sourcePixels = texture.Image.PixelWidth;
+        var sourceWidth = texture.Image.PixelWidth;
         var sourceHeight = texture.Image.PixelHeight;
-        var exportPixels = sourcePixels + 16;
+        var exportWidth = sourceWidth + 16;
         // Buffer and stride use one byte per pixel, so the source image is read as single-channel
         // intensity.
-        var sourceRgb = new byte[sourcePixels * sourceHeight];
-        texture.Image.CopyPixels(sourceRgb, sourcePixels, 0);
+        var sourceGray = new byte[sourceWidth * sourceHeight];
+        texture.Image.CopyPixels(sourceGray, sourceWidth, 0);
         // The photograph is widened on the right: four columns repeat its last column,
         // the remaining columns are white and serve as the lettering's texture.
-        var exportRgb = new byte[exportPixels * sourceHeight * 3];
+        var exportRgb = new byte[exportWidth * sourceHeight * 3];
         for (int y = 0; y < sourceHeight; y++)
-            for (int x = 0; x < exportPixels; x++)
+            for (int x = 0; x < exportWidth; x++)
             {
                 // Repeating the last column means bilinear sampling at the photo's right edge does
                 // not pick up white.
-                byte value = x < sourcePixels
-                    ? sourceRgb[y * sourcePixels + x]
-                    : x < sourcePixels + 4 ? sourceRgb[y * sourcePixels + sourcePixels - 1]
+                byte value = x < sourceWidth
+                    ? sourceGray[y * sourceWidth + x]
+                    : x < sourceWidth + 4 ? sourceGray[y * sourceWidth + sourceWidth - 1]
                     : (byte)255;
-                int d = (y * exportPixels + x) * 3;
+                int d = (y * exportWidth + x) * 3;
                 exportRgb[d] = exportRgb[d + 1] = exportRgb[d + 2] = value;
             }
-        var bitmap = BitmapSource.Create(exportPixels, sourceHeight, 96, 96, PixelFormats.Rgb24,
-            null, exportRgb, exportPixels * 3);
+        var bitmap = BitmapSource.Create(exportWidth, sourceHeight, 96, 96, PixelFormats.Rgb24,
+            null, exportRgb, exportWidth * 3);
         bitmap.Freeze();
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
@@ -65,8 +65,8 @@ public static class TexturedObj
         // Portrait u is scaled into the original width, e.g. 100 source columns give 116 export
         // columns, so u = 1 maps to 100/116.
         var uv = used.Select(index =>
-                new Point(texture.UV[index].X * sourcePixels / exportPixels, texture.UV[index].Y))
-            .Concat(Enumerable.Repeat(new Point((sourcePixels + 10d) / exportPixels, .5), scene.Text.Vertices.Count))
+                new Point(texture.UV[index].X * sourceWidth / exportWidth, texture.UV[index].Y))
+            .Concat(Enumerable.Repeat(new Point((sourceWidth + 10d) / exportWidth, .5), scene.Text.Vertices.Count))
             .ToArray();
         // Faces keep their order and winding; only indices change to the compacted vertex
         // numbering.
@@ -79,9 +79,9 @@ public static class TexturedObj
         // vertices.
         for (int i = 0; i < indices.Length; i += 3)
         {
-            var a = indices[i]; var b = indices[i + 1]; var d = indices[i + 2];
-            var face = Vector3D.CrossProduct(vertices[b] - vertices[a], vertices[d] - vertices[a]);
-            normals[a] += face; normals[b] += face; normals[d] += face;
+            var a = indices[i]; var b = indices[i + 1]; var c = indices[i + 2];
+            var face = Vector3D.CrossProduct(vertices[b] - vertices[a], vertices[c] - vertices[a]);
+            normals[a] += face; normals[b] += face; normals[c] += face;
         }
         for (int i = 0; i < normals.Length; i++)
             if (normals[i].LengthSquared < 1e-20) normals[i] = new Vector3D(0, 0, 1);

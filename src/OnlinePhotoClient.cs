@@ -14,7 +14,7 @@ public sealed record OnlinePhotoRequest(string Prompt,byte[]? InputPng,string Si
 /// </summary>
 public sealed class OnlinePhotoClient
 {
-    public const string Model="gpt-image-2.5-sunburst";
+    public const string Model="gpt-image-1.5";
     const string ConnectionChecked="Connection checked: OpenAI accepted this key for the model lookup. No photo or prompt was sent and no image was generated. Image permissions, verification, billing and available credits are not confirmed by this check.";
     static readonly TimeSpan ImageTimeout=TimeSpan.FromMinutes(10),CheckTimeout=TimeSpan.FromSeconds(30);
     readonly HttpClient http;

@@ -1,4 +1,4 @@
-// Stands in for the three OpenAI Images API calls OnlinePhotoClient makes, written from that caller:
+// Stands in for the three OpenAI Images API calls OnlinePhotoClient makes:
 // GET models/{model}, POST images/generations (JSON) and POST images/edits (multipart). No image model
 // runs here: edits returns the uploaded PNG unchanged, generations a plain grey PNG of the asked size.
 using System.IO.Compression;
@@ -11,7 +11,7 @@ namespace OpenAiImages;
 
 public static class ImagesStub
 {
-    public const string Model="gpt-image-2.5-sunburst";
+    public const string Model="gpt-image-1.5";
 
     /// <summary>Serves http://127.0.0.1:{port}/v1/ until the returned listener is stopped.</summary>
     public static HttpListener Start(int port)

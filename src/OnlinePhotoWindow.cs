@@ -34,7 +34,7 @@ internal sealed class OnlinePhotoWindow:Window
     PhotoFrame? candidate;
     byte[]? candidatePng;
 
-    internal OnlinePhotoWindow(PhotoFrame? source,Func<OnlinePhotoRequest,string,CancellationToken,Task<byte[]>>? generate=null,Func<string,CancellationToken,Task<string>>? checkApi=null)
+    internal OnlinePhotoWindow(PhotoFrame? source,Func<OnlinePhotoRequest,string,CancellationToken,Task<byte[]>>? create=null,Func<string,CancellationToken,Task<string>>? checkConnection=null)
     {
         // The source is copied, so later changes to the caller's frame cannot alter what is
         // uploaded.
@@ -42,8 +42,8 @@ internal sealed class OnlinePhotoWindow:Window
         var client=new OnlinePhotoClient(null);
         // Injected delegates replace the network client. SmokeTest uses this to run without
         // contacting the service.
-        create=generate??client.CreateAsync;
-        checkConnection=checkApi??client.CheckConnectionAsync;
+        this.create=create??client.CreateAsync;
+        this.checkConnection=checkConnection??client.CheckConnectionAsync;
         Title="Landalor — AI Photo Studio (optional online)";Width=Math.Min(1240,SystemParameters.WorkArea.Width-32);Height=Math.Min(850,SystemParameters.WorkArea.Height-32);MinWidth=850;MinHeight=560;WindowStartupLocation=WindowStartupLocation.CenterOwner;
         Background=new SolidColorBrush(Color.FromRgb(243,246,250));Foreground=Brushes.MidnightBlue;FontFamily=new FontFamily("Segoe UI");FontSize=13;
         var root=new DockPanel{Margin=new Thickness(18)};Content=root;
@@ -79,7 +79,7 @@ internal sealed class OnlinePhotoWindow:Window
         // others return to Edit, but only when a source exists. Index 0 is a placeholder and
         // leaves the prompt alone.
         presets.SelectionChanged+=(_,_)=>{if(presets.SelectedIndex>0){prompt.Text=Preset(presets.SelectedIndex);if(presets.SelectedIndex==4)mode.SelectedIndex=1;else if(original!=null)mode.SelectedIndex=0;}};settings.Children.Add(presets);prompt.Text=Preset(source==null?4:1);
-        Label("OUTPUT SIZE",size);Label("QUALITY",quality);settings.Children.Add(Text("Model: gpt-image-2.5-sunburst\nHigher quality and larger output can cost more and take longer. One image per request.",12));
+        Label("OUTPUT SIZE",size);Label("QUALITY",quality);settings.Children.Add(Text("Model: "+OnlinePhotoClient.Model+"\nHigher quality and larger output can cost more and take longer. One image per request.",12));
         settings.Children.Add(transparent);
         controls.Children.Add(disclosure);
         send=Button("Send to OpenAI (paid)",()=>{});
@@ -90,8 +90,8 @@ internal sealed class OnlinePhotoWindow:Window
         cancelRequest=Button("Cancel request",()=>running?.Cancel());cancelRequest.IsEnabled=false;controls.Children.Add(cancelRequest);
         controls.Children.Add(Text("Cancel stops waiting; a sent request may still be billed. Offline tools work without this service.",11));
         var compare=new Grid();compare.ColumnDefinitions.Add(new ColumnDefinition());compare.ColumnDefinitions.Add(new ColumnDefinition());root.Children.Add(compare);
-        var source1=new Image{Stretch=Stretch.Uniform,Margin=new Thickness(12),Source=source==null?null:Bitmap(source)};
-        compare.Children.Add(ImagePanel(Text(source==null?"SOURCE • none (generation available)":"SOURCE • current cutout",12),source1));
+        var before=new Image{Stretch=Stretch.Uniform,Margin=new Thickness(12),Source=source==null?null:Bitmap(source)};
+        compare.Children.Add(ImagePanel(Text(source==null?"SOURCE • none (generation available)":"SOURCE • current cutout",12),before));
         var panel=ImagePanel(resultLabel,after);Grid.SetColumn(panel,1);compare.Children.Add(panel);
         // Closing cancels any running request and clears the key. The closed flag stops late
         // completions from updating the UI or keeping a result.

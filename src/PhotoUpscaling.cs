@@ -38,7 +38,7 @@ public static class PhotoUpscaling
     }
     public static PhotoFrame Upscale(PhotoFrame source,int factor)
     {
-        var outputSize=Size(source.Width,source.Height,factor);int width=outputSize.Width,height=outputSize.Height;
+        var (width,height)=Size(source.Width,source.Height,factor);
         var (xs,xw)=Axis(source.Width,width);var (ys,yw)=Axis(source.Height,height);
         var pixels=new byte[width*height*4];var mask=new byte[width*height];
         // Each row writes only its own part of the output, so rows can run in parallel; at most

@@ -5,7 +5,7 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 
 namespace TalmeLor;
 
-/// <summary>Runs a depth model on DirectML, falling back to the CPU.</summary>
+/// <summary>Runs a trial model (depth or background matte) on DirectML, falling back to the CPU.</summary>
 public static class QualityInference
 {
     public static ModelMap Run(string path, TrialModel model, byte[] pixels, int width, int height, int depthSize, bool forceCpu)
@@ -55,17 +55,17 @@ public static class QualityInference
         if (gpu) options.AppendExecutionProvider_DML();
         using var session = new InferenceSession(path, options);
         if (session.InputMetadata.Count != 1) throw new InvalidDataException("Unexpected model inputs.");
-        var input0 = session.InputMetadata.Single();
-        var dims = input0.Value.Dimensions;
+        var modelInput = session.InputMetadata.Single();
+        var dims = modelInput.Value.Dimensions;
         // Non-positive dimensions are symbolic and accept any size; fixed ones must match the
         // prepared square, with 3 channels in NCHW order.
         if (dims.Length != 4 || dims[1] != 3 || (dims[2] > 0 && dims[2] != size) || (dims[3] > 0 && dims[3] != size)) throw new InvalidDataException("Unexpected model image dimensions.");
         // Float16 inputs get a converted copy of the prepared floats; any type other than Float16
         // or Float is rejected.
-        var value = input0.Value.ElementDataType == TensorElementType.Float16
-            ? NamedOnnxValue.CreateFromTensor(input0.Key, new DenseTensor<Float16>(Array.ConvertAll(input, x => (Float16)x), [1, 3, size, size]))
-            : input0.Value.ElementDataType == TensorElementType.Float
-                ? NamedOnnxValue.CreateFromTensor(input0.Key, new DenseTensor<float>(input, [1, 3, size, size]))
+        var value = modelInput.Value.ElementDataType == TensorElementType.Float16
+            ? NamedOnnxValue.CreateFromTensor(modelInput.Key, new DenseTensor<Float16>(Array.ConvertAll(input, x => (Float16)x), [1, 3, size, size]))
+            : modelInput.Value.ElementDataType == TensorElementType.Float
+                ? NamedOnnxValue.CreateFromTensor(modelInput.Key, new DenseTensor<float>(input, [1, 3, size, size]))
                 : throw new InvalidDataException("Unsupported model input type.");
         // Exactly one output is expected; Single throws if the model returns more.
         using var results = session.Run([value]);

@@ -63,7 +63,6 @@ internal static class DepthQualityTests
         try { PortraitPoints.MeshGrid(mask, raw, 1036, 128, 1037); }
         catch (ArgumentOutOfRangeException) { rejectedOversizedGrid = true; }
         check(rejectedOversizedGrid, "Oversized mesh detail requests are rejected before allocation");
-        var source = PortraitStudio.DepthImage(depth);
-        PortraitStudio.SavePng(Path.Combine(output, "depth-quality-retained.png"), source);
+        PortraitStudio.SavePng(Path.Combine(output, "depth-quality-retained.png"), PortraitStudio.DepthImage(depth));
     }
 }

@@ -46,9 +46,9 @@ internal static class DepthRidgeGridTests
             if (pattern == 0) check(result.Depth.SequenceEqual(original), "Grid ridge repair preserves a gentle facial-depth gradient without smoothing it");
             if (pattern == 1)
             {
-                const double verticalLimit = 2 * 0.07 / (8 - 0.25);
-                // Indices 0 to 43*28 - 1 cover every vertical pair of pixels over the 29 rows.
-                check(Enumerable.Range(0, 43 * 28).All(i => Math.Abs(result.Depth[i + w] - result.Depth[i]) <= verticalLimit + 1e-7), "Grid ridge repair limits an abrupt horizontal depth step without texture edits");
+                const double verticalLimit = 2 * x1 / (z0 - maxEdge);
+                // Indices 0 to w*(h-1) - 1 cover every vertical pair of pixels over the h rows.
+                check(Enumerable.Range(0, w * (h - 1)).All(i => Math.Abs(result.Depth[i + w] - result.Depth[i]) <= verticalLimit + 1e-7), "Grid ridge repair limits an abrupt horizontal depth step without texture edits");
             }
         }
         var large = new DepthMeshResult

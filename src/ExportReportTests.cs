@@ -18,7 +18,7 @@ internal static class ExportReportTests
     public static void Run(Action<bool, string> check, string output)
     {
         // The distinctive summary text and the count 987654 must never appear in a Photo OBJ note;
-        // the check at line 245 relies on that.
+        // the "never presents Keepsake cloud counts" check below relies on that.
         var scene = new SceneData { Summary = "INTERNAL-CLOUD-SUMMARY 987654 points", TextPointCount = 2 };
         // The first four vertices form the front quad at z = 0.5, the next four the backing at z =
         // -2, and the last one is deliberately unreferenced.
@@ -41,11 +41,11 @@ internal static class ExportReportTests
         // axes.
         var s = new ProjectSettings { ExportOrientation = 0, MachineProfile = 0, PointSpacing = .075, PortraitLayers = 3 };
 
-        var mesh = ExportProfiles.Note(s, scene, ".obj");
-        check(mesh.Contains("Photo texture area: 4 x 3 pixels") && mesh.Contains("Exported PNG atlas: 20 x 3 pixels"), "Photo OBJ report separates the actual photo area from exported texture padding");
-        check(mesh.Contains("7 vertices, 3 triangles") && mesh.Contains("Exported size X x Y x Z: 5 x 3 x 0 mm"), "Photo OBJ report counts only exported front geometry and lettering");
-        check(!mesh.Contains("INTERNAL-CLOUD-SUMMARY") && !mesh.Contains("987654") && !mesh.Contains("Exported point count:"), "Photo OBJ report never presents Keepsake cloud counts as ComMarker export data");
-        check(mesh.Contains("ComMarker creates its own points") && mesh.Contains("not a prediction of those points"), "Photo OBJ report explains that the machine resamples the mesh and texture");
+        var objReport = ExportProfiles.Note(s, scene, ".obj");
+        check(objReport.Contains("Photo texture area: 4 x 3 pixels") && objReport.Contains("Exported PNG atlas: 20 x 3 pixels"), "Photo OBJ report separates the actual photo area from exported texture padding");
+        check(objReport.Contains("7 vertices, 3 triangles") && objReport.Contains("Exported size X x Y x Z: 5 x 3 x 0 mm"), "Photo OBJ report counts only exported front geometry and lettering");
+        check(!objReport.Contains("INTERNAL-CLOUD-SUMMARY") && !objReport.Contains("987654") && !objReport.Contains("Exported point count:"), "Photo OBJ report never presents Keepsake cloud counts as ComMarker export data");
+        check(objReport.Contains("ComMarker creates its own points") && objReport.Contains("not a prediction of those points"), "Photo OBJ report explains that the machine resamples the objReport and texture");
         var obj = Path.Combine(output, "report-photo.obj");
         MeshExport.Write(obj, scene);
         var lines = File.ReadAllLines(obj);

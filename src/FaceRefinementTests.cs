@@ -54,8 +54,8 @@ internal static class FaceRefinementTests
         check(feathered.Map.SequenceEqual(beforeUndo),"Hard brush Redo restores exact painted result");
         // A NaN hardness must throw ArgumentException; the stroke opened here is still closed
         // afterwards.
-        bool badSoftness=false;try{feathered.Begin();feathered.Dab(.5,.5,.2,.2,-.1,white,64,64,false,double.NaN);}catch(ArgumentException){badSoftness=true;}
-        check(badSoftness,"Invalid brush hardness rejected");feathered.End();
+        bool badHardness=false;try{feathered.Begin();feathered.Dab(.5,.5,.2,.2,-.1,white,64,64,false,double.NaN);}catch(ArgumentException){badHardness=true;}
+        check(badHardness,"Invalid brush hardness rejected");feathered.End();
         // Each case breaks exactly one rule: rotation beyond 180, zero feather, NaN whiteness and
         // zero aspect.
         foreach(var invalid in new[]{new ProjectSettings{FaceRotation=181},new ProjectSettings{FaceFeather=0},new ProjectSettings{FaceWhiteness=double.NaN},new ProjectSettings{FaceAspect=0}})

@@ -20,7 +20,7 @@ public sealed class PortraitTexture
     {
         // Falls back from the full-resolution photo to the depth-grid luma, then to all-white, so
         // a texture is always produced.
-        var luma=model.PhotoLuma??model.Luma??Enumerable.ToArray(Enumerable.Repeat(1f,model.Width*model.Height));
+        var luma=model.PhotoLuma??model.Luma??Enumerable.Repeat(1f,model.Width*model.Height).ToArray();
         var mask=model.PhotoMask??model.Mask;
         // Texture size follows whichever luma was chosen, so the mask and luma indices must share
         // that size.
@@ -33,7 +33,7 @@ public sealed class PortraitTexture
         var image=BitmapSource.Create(w,h,96,96,System.Windows.Media.PixelFormats.Gray8,null,pixels,w);image.Freeze();
 
         // Map each vertex of the generated mesh onto its original source photo position.
-        var uv=Enumerable.ToArray(Enumerable.Select(mesh.Vertices,p=>new Point((minX+(p.X-cx+width/2)/width*cropW)/model.Width,1-(minY+(cy+height/2-p.Y)/height*cropH)/model.Height)));
+        var uv=mesh.Vertices.Select(p=>new Point((minX+(p.X-cx+width/2)/width*cropW)/model.Width,1-(minY+(cy+height/2-p.Y)/height*cropH)/model.Height)).ToArray();
         var indices=new List<int>();
         for(int i=0;i<mesh.Indices.Count;i+=3){
             int a=mesh.Indices[i],b=mesh.Indices[i+1],c=mesh.Indices[i+2];
@@ -104,8 +104,8 @@ internal static class PortraitToneQualityTests
             check(ordered&&PortraitToneQuality.Map(0,peak,response)==0&&Math.Abs(previous-peak)<1e-12,$"Engraving curve remains ordered with black preserved and peak {peak:0.00}, response {response:0.00}");
         }
         check(PortraitToneQuality.Map(.20,.75,1)==.20&&PortraitToneQuality.Map(.40,.75,1)==.40,"Soft white limit leaves dark eye and mouth tones unchanged");
-        var faceStep=Enumerable.Select(new[]{.7,.8,.9,1.0},v=>PortraitToneQuality.Map(v,.85,1)).ToArray();
-        check(Enumerable.All(Enumerable.Zip(faceStep,Enumerable.Skip(faceStep,1),(a,b)=>Math.Round(a*255)<Math.Round(b*255)),v=>v),"Representative skin highlights remain distinct in the 8-bit export texture");
+        var faceStep=new[]{.7,.8,.9,1.0}.Select(v=>PortraitToneQuality.Map(v,.85,1)).ToArray();
+        check(faceStep.Zip(faceStep.Skip(1),(a,b)=>Math.Round(a*255)<Math.Round(b*255)).All(v=>v),"Representative skin highlights remain distinct in the 8-bit export texture");
         // One-sided slopes at the shoulder start must match, which checks that the curve is
         // continuous in its derivative.
         double below=(PortraitToneQuality.Map(.45,.75,1)-PortraitToneQuality.Map(.449999,.75,1))/.000001,above=(PortraitToneQuality.Map(.450001,.75,1)-PortraitToneQuality.Map(.45,.75,1))/.000001;
@@ -118,7 +118,7 @@ internal static class PortraitToneQualityTests
         bool nonFiniteRejected=false;try{PortraitToneQuality.Map(double.NaN,1,1);}catch(InvalidDataException){nonFiniteRejected=true;}
         check(nonFiniteRejected,"Non-finite source tone cannot enter an export");
 
-        var rgba=new byte[64*64*4];var mask=Enumerable.ToArray(Enumerable.Repeat<byte>(255,64*64));
+        var rgba=new byte[64*64*4];var mask=Enumerable.Repeat<byte>(255,64*64).ToArray();
         // A horizontal ramp of 0–255, with a 3-pixel masked border along the top and left.
         for(int y=0;y<64;y++)for(int x=0;x<64;x++){int i=y*64+x;byte value=(byte)Math.Round(x*255.0/63);rgba[i*4]=rgba[i*4+1]=rgba[i*4+2]=value;rgba[i*4+3]=255;if(x<3||y<3)mask[i]=0;}
         var flat=FlatPhoto.FromPhoto(rgba,mask,64,64);
@@ -135,14 +135,14 @@ internal static class PortraitToneQualityTests
             byte expected=(byte)Math.Round(255*PortraitToneQuality.Map(raw,toned)*mask[i]/255.0);
             textureMatches&=actualTexture[i]==expected;if(mask[i]==0)maskUntouched&=actualTexture[i]==0;
         }
-        check(textureMatches&&Enumerable.Max(actualTexture)<=Math.Round(255*toned.EngravingPeakTone),"Photo OBJ texture uses the final response at every pixel and respects the soft white limit");
-        check(maskUntouched&&Enumerable.SequenceEqual(flat.PhotoMask,mask),"Engraving response leaves the cutout unchanged");
+        check(textureMatches&&actualTexture.Max()<=Math.Round(255*toned.EngravingPeakTone),"Photo OBJ texture uses the final response at every pixel and respects the soft white limit");
+        check(maskUntouched&&flat.PhotoMask.SequenceEqual(mask),"Engraving response leaves the cutout unchanged");
         var defaultPoints=defaultScene.Points.ToHashSet();
         // The tone mapping may only drop dots. Retained dots must keep their exact positions.
-        check(toneScene.Points.Count>0&&toneScene.Points.Count<defaultScene.Points.Count&&Enumerable.All(toneScene.Points,defaultPoints.Contains),"Lower engraving tones remove stochastic dots without moving retained points");
-        check(Enumerable.SequenceEqual(toneScene.Portrait.Vertices,defaultScene.Portrait.Vertices)&&Enumerable.SequenceEqual(toneScene.Portrait.Indices,defaultScene.Portrait.Indices),"Output tone response changes photo and density without changing depth geometry");
+        check(toneScene.Points.Count>0&&toneScene.Points.Count<defaultScene.Points.Count&&toneScene.Points.All(defaultPoints.Contains),"Lower engraving tones remove stochastic dots without moving retained points");
+        check(toneScene.Portrait.Vertices.SequenceEqual(defaultScene.Portrait.Vertices)&&toneScene.Portrait.Indices.SequenceEqual(defaultScene.Portrait.Indices),"Output tone response changes photo and density without changing depth geometry");
         var brushOverride=PortraitEnhancements.Clone(toned);
-        brushOverride.ToneBrush=Enumerable.ToArray(Enumerable.Repeat(.5f,65536));
+        brushOverride.ToneBrush=Enumerable.Repeat(.5f,65536).ToArray();
         // The brush runs before the engraving curve, so brightening still cannot exceed the peak.
         check(PortraitPoints.PhotoTone(new[]{1f},1,1,0,0,brushOverride)<=toned.EngravingPeakTone+1e-12,"A brighten brush cannot override the final engraving white level");
 
@@ -152,7 +152,7 @@ internal static class PortraitToneQualityTests
         check(reopened.Settings.EngravingPeakTone==.82&&reopened.Settings.EngravingGamma==1.2,"Final engraving response survives project save and reopen");
         var reopenedScene=SceneBuilder.Build(reopened.Depth,reopened.Settings);
         var reopenedTexture=new byte[64*64];reopenedScene.Texture.Image.CopyPixels(reopenedTexture,64,0);
-        check(Enumerable.SequenceEqual(reopenedScene.Points,toneScene.Points)&&Enumerable.SequenceEqual(reopenedTexture,actualTexture),"Reopened project reproduces identical engraving texture and dots");
+        check(reopenedScene.Points.SequenceEqual(toneScene.Points)&&reopenedTexture.SequenceEqual(actualTexture),"Reopened project reproduces identical engraving texture and dots");
         var older=JsonSerializer.Deserialize<ProjectSettings>("{\"PhotoGamma\":1.2}")!;
         check(older.EngravingPeakTone==1&&older.EngravingGamma==1,"Older project files default to the unchanged engraving response");
     }

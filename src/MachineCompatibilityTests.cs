@@ -32,7 +32,7 @@ internal static class MachineCompatibilityTests
         {
             var settings = new ProjectSettings { MachineProfile = destination, ExportOrientation = 2, ExportFormat = ExportProfiles.ExtensionFor(destination) };
             string projectPath = Path.Combine(output, $"machine-profile-{destination}.k3dproj");
-            // A 4×4 image with 4 bytes per pixel gives 64 bytes, plus a 16-byte buffer. All 255s
+            // A 4×4 image with 4 bytes per pixel gives 64 bytes, plus a 16-byte mask. All 255s
             // give non-empty content.
             ProjectFile.Save(projectPath, new ProjectData(Enumerable.Repeat((byte)255, 4*4*4).ToArray(), Enumerable.Repeat((byte)255, 16).ToArray(), 4, 4, settings, null));
             var reopened = ProjectFile.Load(projectPath).Settings;
@@ -44,13 +44,13 @@ internal static class MachineCompatibilityTests
             // can still open them. Destinations 5 and up must write 10.
             check(destination < 5 ? version <= 9 : version == 10, $"Destination {destination} uses the correct backward-compatibility version marker");
         }
-        string lowercasePointPath = Path.Combine(output, "uppercase-dxf-project.k3dproj");
+        string uppercaseDxfPath = Path.Combine(output, "uppercase-dxf-project.k3dproj");
         // The extension is given in uppercase to confirm that choosing the version marker ignores
         // case.
-        ProjectFile.Save(lowercasePointPath, new ProjectData(new byte[4*4*4], new byte[16], 4, 4, new ProjectSettings { ExportFormat = ".DXF" }, null));
-        using var lowercaseArchive = ZipFile.OpenRead(lowercasePointPath);
-        using var lowercasePreferences = lowercaseArchive.GetEntry("settings.json")!.Open();
-        check(JsonSerializer.Deserialize<ProjectFile.Envelope>(lowercasePreferences)!.Version == 10, "Uppercase DXF exports also receive a new-format project marker");
+        ProjectFile.Save(uppercaseDxfPath, new ProjectData(new byte[4*4*4], new byte[16], 4, 4, new ProjectSettings { ExportFormat = ".DXF" }, null));
+        using var uppercaseArchive = ZipFile.OpenRead(uppercaseDxfPath);
+        using var uppercasePreferences = uppercaseArchive.GetEntry("settings.json")!.Open();
+        check(JsonSerializer.Deserialize<ProjectFile.Envelope>(uppercasePreferences)!.Version == 10, "Uppercase DXF exports also receive a new-format project marker");
         // -1 and MachineNames.Length are the first values below and above the valid range, so both
         // boundaries are covered.
         foreach (int invalid in new[] { -1, ExportProfiles.MachineNames.Length })
@@ -67,10 +67,10 @@ internal static class MachineCompatibilityTests
         scene.Points.AddRange([new Point3D(-1, 2, .25), new Point3D(3, 4, .75)]);
         // Destination 6 with a ".dxf" extension checks that the report follows the actual file
         // type, not the destination's default OBJ.
-        var point = new ProjectSettings { MachineProfile = 6, ExportOrientation = 0 };
-        string points = ExportProfiles.Note(point, scene, ".dxf");
-        check(points.Contains("Exported point count: 2") && points.Contains("3D POINT entities") && points.Contains("not confirmed"), "V5 DXF report preserves counts and does not claim crystal compatibility");
-        check(!points.Contains("test this Photo OBJ") && points.Contains("no photo texture"), "Point-file report never supplies textured-model instructions");
-        check(ExportProfiles.Note(point, scene, ".stl").Contains("shape only"), "V5 STL report distinguishes shape-only output");
+        var v5Settings = new ProjectSettings { MachineProfile = 6, ExportOrientation = 0 };
+        string dxfReport = ExportProfiles.Note(v5Settings, scene, ".dxf");
+        check(dxfReport.Contains("Exported point count: 2") && dxfReport.Contains("3D POINT entities") && dxfReport.Contains("not confirmed"), "V5 DXF report preserves counts and does not claim crystal compatibility");
+        check(!dxfReport.Contains("test this Photo OBJ") && dxfReport.Contains("no photo texture"), "Point-file report never supplies textured-model instructions");
+        check(ExportProfiles.Note(v5Settings, scene, ".stl").Contains("shape only"), "V5 STL report distinguishes shape-only output");
     }
 }

@@ -280,9 +280,9 @@ public partial class MainWindow : Window
         _beforeAutoTune = Settings();
         // Without _loading, each of the following assignments would trigger a separate rebuild.
         _loading = true;
-        BlackSlider.Value = tone.Item1;
-        WhiteSlider.Value = tone.Item2;
-        GammaSlider.Value = tone.Item3;
+        BlackSlider.Value = tone.PhotoBlackLift;
+        WhiteSlider.Value = tone.PhotoHighlightBrilliance;
+        GammaSlider.Value = tone.PhotoGamma;
         PhotoContrastSlider.Value = 100;
         PhotoBrightnessSlider.Value = 100;
         SharpSlider.Value = 0.2;

@@ -64,7 +64,7 @@ internal static class PhotoBandingTests
                 var path = Path.Combine(folder, "comparison-" + facing + ".zip");
                 BandingComparison.Write(path, model, settings);
                 using var archive = ZipFile.OpenRead(path);
-                check.Invoke(archive.Entries.Count == 8, $"Banding comparison facing {facing} includes two complete OBJ/MTL/PNG sets, report and settings");
+                check(archive.Entries.Count == 8, $"Banding comparison facing {facing} includes two complete OBJ/MTL/PNG sets, report and settings");
                 var current = ReadText(archive.Entries.Single(e => e.FullName.EndsWith("A-current-surface.obj"))).Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 var reference = ReadText(archive.Entries.Single(e => e.FullName.EndsWith("B-flat-depth-reference.obj"))).Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 var currentVertices = Vertices(current);
@@ -77,18 +77,18 @@ internal static class PhotoBandingTests
                 bool sameLateral = currentVertices.Length == 7 && referenceVertices.Length == 7;
                 // Vertices from index 4 on, and every coordinate except depth, must match exactly,
                 // so only portrait depth may change between the files.
-                for (int vertex = 0; vertex < currentVertices.Length & sameLateral; vertex++)
+                for (int vertex = 0; vertex < currentVertices.Length && sameLateral; vertex++)
                     for (int coordinate = 0; coordinate < 3; coordinate++)
                         if ((vertex >= 4 || coordinate != axis) && currentVertices[vertex][coordinate] != referenceVertices[vertex][coordinate])
                             sameLateral = false;
-                check.Invoke(sameLateral, $"Banding comparison facing {facing} changes only portrait depth and preserves lettering and lateral coordinates");
+                check(sameLateral, $"Banding comparison facing {facing} changes only portrait depth and preserves lettering and lateral coordinates");
                 // The reference portrait has to collapse to one depth value, while the current
                 // file keeps all four distinct corner depths, so the current surface is never
                 // quantized.
-                check.Invoke(referenceVertices.Take(4).Select(p => p[axis]).Distinct().Count() == 1 &&
+                check(referenceVertices.Take(4).Select(p => p[axis]).Distinct().Count() == 1 &&
                     currentVertices.Take(4).Select(p => p[axis]).Distinct().Count() == 4,
                     $"Banding comparison facing {facing} flattens only reference portrait without quantizing the current depth");
-                check.Invoke(current.Where(l => l.StartsWith("vt ") || l.StartsWith("f "))
+                check(current.Where(l => l.StartsWith("vt ") || l.StartsWith("f "))
                     .SequenceEqual(reference.Where(l => l.StartsWith("vt ") || l.StartsWith("f "))),
                     $"Banding comparison facing {facing} preserves UV mapping and triangle winding");
                 var oriented = ExportProfiles.Orient(model, facing);
@@ -98,11 +98,11 @@ internal static class PhotoBandingTests
                     Math.Abs(p[0] - oriented.Portrait.Vertices[i].X) <= 5.01e-7 &&
                     Math.Abs(p[1] - oriented.Portrait.Vertices[i].Y) <= 5.01e-7 &&
                     Math.Abs(p[2] - oriented.Portrait.Vertices[i].Z) <= 5.01e-7).All(x => x);
-                check.Invoke(retained, $"Photo OBJ facing {facing} retains source coordinates within half a millionth of a millimeter");
+                check(retained, $"Photo OBJ facing {facing} retains source coordinates within half a millionth of a millimeter");
                 // Entry order decides which PNG belongs to which set; the byte comparison only
                 // needs two of them to be identical.
                 var pngs = archive.Entries.Where(e => e.FullName.EndsWith(".png")).Select(ReadBytes).ToArray();
-                check.Invoke(pngs[0].SequenceEqual(pngs[1]), $"Banding comparison facing {facing} exports byte-identical texture PNGs");
+                check(pngs[0].SequenceEqual(pngs[1]), $"Banding comparison facing {facing} exports byte-identical texture PNGs");
                 using (var stream = new MemoryStream(pngs[0]))
                 {
                     var decoded = new FormatConvertedBitmap(
@@ -113,24 +113,24 @@ internal static class PhotoBandingTests
                     // The exported texture is expected to be 53 wide while the source is 37, so
                     // only the first 37 columns of each row are compared against the gradient.
                     bool unchanged = decoded.PixelWidth == 53 && decoded.PixelHeight == 21;
-                    for (int row = 0; row < 21 & unchanged; row++)
+                    for (int row = 0; row < 21 && unchanged; row++)
                         for (int column = 0; column < 37; column++)
                             if (gradient[row * 37 + column] != pixels[row * decoded.PixelWidth + column])
                             {
                                 unchanged = false;
                                 break;
                             }
-                    check.Invoke(unchanged, $"Photo OBJ facing {facing} introduces no pixel changes or row bands in the supplied gradient texture");
+                    check(unchanged, $"Photo OBJ facing {facing} introduces no pixel changes or row bands in the supplied gradient texture");
                     var readme = ReadText(archive.Entries.Single(e => e.FullName == "README.txt"));
                     // The README has to state the measured PNG hash identity, the hardware caveat,
                     // the coordinate precision and the facing-specific note.
-                    check.Invoke(readme.Contains("Verified identical PNG SHA-256:") && readme.Contains("Actual banding reduction still requires") &&
+                    check(readme.Contains("Verified identical PNG SHA-256:") && readme.Contains("Actual banding reduction still requires") &&
                         readme.Contains("0.000001 mm") && readme.Contains(ExportProfiles.FacingNote(facing)),
                         $"Banding comparison facing {facing} records measured texture identity and unverified hardware limits");
                     var snapshot = JsonSerializer.Deserialize<ProjectSettings>(ReadText(archive.Entries.Single(e => e.FullName == "settings-snapshot.json")));
                     // The snapshot must round-trip the chosen facing and the photo settings as
                     // given.
-                    check.Invoke(snapshot.ExportOrientation == facing && snapshot.NameBold && snapshot.PhotoBrightness == .9,
+                    check(snapshot.ExportOrientation == facing && snapshot.NameBold && snapshot.PhotoBrightness == .9,
                         $"Banding comparison facing {facing} records selected settings without applying a machine profile");
                     foreach (var material in archive.Entries.Where(e => e.FullName.EndsWith(".mtl")))
                     {
@@ -139,7 +139,7 @@ internal static class PhotoBandingTests
                         // The substring keeps the trailing slash, so the texture name is resolved
                         // in the same archive folder as its MTL.
                         var directory = material.FullName.Substring(0, material.FullName.LastIndexOf('/') + 1);
-                        check.Invoke(archive.GetEntry(directory + texture) != null, "Comparison MTL references a bundled sibling PNG");
+                        check(archive.GetEntry(directory + texture) != null, "Comparison MTL references a bundled sibling PNG");
                     }
                 }
             }
@@ -150,7 +150,7 @@ internal static class PhotoBandingTests
             // original culture.
             CultureInfo.CurrentCulture = culture;
         }
-        check.Invoke(model.Portrait.Vertices.SequenceEqual(portraitBefore) && model.Text.Vertices.SequenceEqual(textBefore) &&
+        check(model.Portrait.Vertices.SequenceEqual(portraitBefore) && model.Text.Vertices.SequenceEqual(textBefore) &&
             model.Portrait.Indices.SequenceEqual(indicesBefore) && model.Texture.UV.SequenceEqual(uvBefore) && model.Points.Count == 1,
             "Banding comparison never modifies the working mesh, text, texture mapping or point cloud");
 
@@ -161,10 +161,10 @@ internal static class PhotoBandingTests
         // content survives.
         try { BandingComparison.Write(existing, new SceneData(), settings); }
         catch (InvalidOperationException) { rejected = true; }
-        check.Invoke(rejected && File.ReadAllText(existing) == "existing output", "Invalid comparison input preserves the existing destination");
+        check(rejected && File.ReadAllText(existing) == "existing output", "Invalid comparison input preserves the existing destination");
         // Staging files follow the .keepsake-banding-*.tmp pattern; none may be left behind after
         // either a successful or a refused export.
-        check.Invoke(Directory.GetFiles(folder, ".keepsake-banding-*.tmp").Length == 0, "Comparison exports leave no staging files in the destination folder");
+        check(Directory.GetFiles(folder, ".keepsake-banding-*.tmp").Length == 0, "Comparison exports leave no staging files in the destination folder");
 
         // Setting every portrait Z to 1 gives a surface already at constant depth; the README must
         // then say the comparison cannot isolate banding.
@@ -176,7 +176,7 @@ internal static class PhotoBandingTests
         var flatPath = Path.Combine(folder, "already-flat.zip");
         BandingComparison.Write(flatPath, model, settings);
         using (var flat = ZipFile.OpenRead(flatPath))
-            check.Invoke(ReadText(flat.GetEntry("README.txt")).Contains("already flat"), "An already-flat comparison explicitly says it cannot isolate relief banding");
+            check(ReadText(flat.GetEntry("README.txt")).Contains("already flat"), "An already-flat comparison explicitly says it cannot isolate relief banding");
     }
 
     static string ReadText(ZipArchiveEntry entry)
@@ -208,50 +208,50 @@ internal static class PhotoDepthDetailTests
         // The left column is masked out so the test covers the cutout edge as well as the
         // interior.
         for (int y = 0; y < size; y++) input.Mask[y * size] = 0;
-        check.Invoke(ReferenceEquals(input, PhotoDepthDetail.Apply(input, 0, 6)), "Zero detail preserves original depth exactly");
+        check(ReferenceEquals(input, PhotoDepthDetail.Apply(input, 0, 6)), "Zero detail preserves original depth exactly");
         var smooth = PhotoDepthDetail.Apply(input, .3, 6);
-        check.Invoke(smooth.Depth.Zip(input.Depth, (a, b) => Math.Abs(a - b)).Max() < 1e-6, "Uniform photo creates no false detail or cutout edge ridge");
+        check(smooth.Depth.Zip(input.Depth, (a, b) => Math.Abs(a - b)).Max() < 1e-6, "Uniform photo creates no false detail or cutout edge ridge");
         // A dark vertical bar at columns 25 to 28: inside it the depth must fall, and just to the
         // right it must rise above .5.
         for (int y = 20; y < 44; y++) for (int x = 25; x < 29; x++) input.Luma[y * size + x] = .05f;
         var detail = PhotoDepthDetail.Apply(input, .3, 6);
-        check.Invoke(detail.Depth[30 * size + 26] < .5f && detail.Depth[30 * size + 29] > .5f,
+        check(detail.Depth[30 * size + 26] < .5f && detail.Depth[30 * size + 29] > .5f,
             "Local photographic feature creates shallow relief");
         // Depth is normalised, so multiplying by the portrait depth of 6 mm converts the change to
         // millimetres; it must stay within the 0.3 mm requested, plus float slack.
-        check.Invoke(detail.Depth.Zip(input.Depth, (a, b) => Math.Abs(a - b) * 6f).Max() <= .300001,
+        check(detail.Depth.Zip(input.Depth, (a, b) => Math.Abs(a - b) * 6f).Max() <= .300001,
             "Detail displacement is bounded by selected millimetres");
-        check.Invoke(detail.Depth[0] == input.Depth[0] && input.Depth.All(v => v == .5f),
+        check(detail.Depth[0] == input.Depth[0] && input.Depth.All(v => v == .5f),
             "Relief preserves masked background and original AI depth");
         var deeper = PhotoDepthDetail.Apply(input, .3, 12);
         // Doubling the portrait depth halves the normalised offset, so the offset in millimetres
         // stays the same.
-        check.Invoke(Math.Abs((detail.Depth[30 * size + 26] - .5) * 6 - (deeper.Depth[30 * size + 26] - .5) * 12) < 1e-5,
+        check(Math.Abs((detail.Depth[30 * size + 26] - .5) * 6 - (deeper.Depth[30 * size + 26] - .5) * 12) < 1e-5,
             "Detail amplitude stays in physical units when portrait depth changes");
 
-        var settings = new ProjectSettings { Layout = 0, PhotoDetailMm = .3, Depth = 6, PointSpacing = .2 };
+        var settings = new ProjectSettings { Layout = LayoutMode.Portrait, PhotoDetailMm = .3, Depth = 6, PointSpacing = .2 };
         var model = SceneBuilder.Build(input, settings);
         settings.PhotoDetailMm = 0;
         var ordinary = SceneBuilder.Build(input, settings);
         settings.PhotoDetailMm = .3;
-        check.Invoke(!model.Points.SequenceEqual(ordinary.Points) && !model.Portrait.Vertices.SequenceEqual(ordinary.Portrait.Vertices),
+        check(!model.Points.SequenceEqual(ordinary.Points) && !model.Portrait.Vertices.SequenceEqual(ordinary.Portrait.Vertices),
             "Photo relief reaches point and mesh geometry");
         var a = new byte[model.Texture.Image.PixelWidth * model.Texture.Image.PixelHeight];
         var b = new byte[a.Length];
         model.Texture.Image.CopyPixels(a, model.Texture.Image.PixelWidth, 0);
         ordinary.Texture.Image.CopyPixels(b, ordinary.Texture.Image.PixelWidth, 0);
-        check.Invoke(a.AsSpan().SequenceEqual(b), "Adding depth detail leaves exported photo tones unchanged");
+        check(a.AsSpan().SequenceEqual(b), "Adding depth detail leaves exported photo tones unchanged");
 
         var photo = Enumerable.Repeat((byte)127, count * 4).ToArray();
         for (int i = 0; i < count; i++) photo[i * 4 + 3] = 255;
         var path = Path.Combine(output, "photo-relief-roundtrip.k3dproj");
         ProjectFile.Save(path, new ProjectData(photo, input.Mask, size, size, settings, input));
         var reloaded = ProjectFile.Load(path);
-        check.Invoke(reloaded.Settings.PhotoDetailMm == .3 &&
+        check(reloaded.Settings.PhotoDetailMm == .3 &&
             SceneBuilder.Build(reloaded.Depth, reloaded.Settings).Points.SequenceEqual(model.Points),
             "Photo relief setting and corrected geometry survive project save/open");
         var rejected = false; try { PhotoDepthDetail.Apply(input, double.NaN, 6); } catch (ArgumentException) { rejected = true; }
-        check.Invoke(rejected, "Invalid relief amount is rejected");
+        check(rejected, "Invalid relief amount is rejected");
 
         var args = Environment.GetCommandLineArgs();
         // This optional block runs only when a project path follows --detail-project, and it
@@ -259,17 +259,16 @@ internal static class PhotoDepthDetailTests
         int p = Array.IndexOf(args, "--detail-project");
         if (p >= 0 && p + 1 < args.Length)
         {
-            var detailPath = args[p + 1];
-            var project = ProjectFile.Load(detailPath);
+            var project = ProjectFile.Load(args[p + 1]);
             project.Settings.PhotoDetailMm = 0; var before = SceneBuilder.Build(project.Depth, project.Settings);
             project.Settings.PhotoDetailMm = .3; var after = SceneBuilder.Build(project.Depth, project.Settings);
             var maximum = before.ProcessedDepth.Depth.Zip(after.ProcessedDepth.Depth, (x, y) => Math.Abs(x - y) * project.Settings.Depth).Max();
-            check.Invoke(maximum > .1 && maximum <= .30001, "User portrait has nonzero detail bounded to 0.30 mm");
+            check(maximum > .1 && maximum <= .30001, "User portrait has nonzero detail bounded to 0.30 mm");
             PortraitStudio.SavePng(Path.Combine(output, "user-depth-before.png"), PortraitStudio.DepthImage(before.ProcessedDepth));
             PortraitStudio.SavePng(Path.Combine(output, "user-depth-after.png"), PortraitStudio.DepthImage(after.ProcessedDepth));
             ProjectFile.Save(Path.Combine(output, "My-Keepsake-Photo-Detail.k3dproj"), project);
             MeshExport.Write(Path.Combine(output, "user-detail.obj"), after);
-            check.Invoke(ProjectFile.Load(Path.Combine(output, "My-Keepsake-Photo-Detail.k3dproj")).Settings.PhotoDetailMm == .3,
+            check(ProjectFile.Load(Path.Combine(output, "My-Keepsake-Photo-Detail.k3dproj")).Settings.PhotoDetailMm == .3,
                 "User comparison project reopens with photo relief enabled");
         }
     }

@@ -16,7 +16,7 @@ public static class PhotoQualityTests
         // The 1e-8 slack above 0.2 absorbs floating-point rounding in the limited differences.
         check(edges.All(x=>Math.Abs(limited[x.Item1]-limited[x.Item2])<=.20000001),"Ridge repair bounds abrupt depth steps");
         check(depths[3]==3&&limited.All(v=>v>=0&&v<=3),"Ridge repair preserves source and depth range");
-        var smooth=new double[]{0,.1,.2,.3,.4,.5};check(DepthRidges.Limit(smooth,edges).Zip(smooth).All(p=>Math.Abs(p.Item1-p.Item2)<1e-10),"Ridge repair leaves gentle slopes unchanged");
+        var smooth=new double[]{0,.1,.2,.3,.4,.5};check(DepthRidges.Limit(smooth,edges).Zip(smooth).All(p=>Math.Abs(p.First-p.Second)<1e-10),"Ridge repair leaves gentle slopes unchanged");
         // The edges link only 0–1 and 2–3, so the step between 1 and 2 has no edge and must stay
         // untouched.
         check(DepthRidges.Limit(new[]{0,0,3.0,3.0},new[]{(0,1,.2),(2,3,.2)}).SequenceEqual(new[]{0,0,3.0,3.0}),"Ridge repair does not bridge disconnected cutout regions");
@@ -85,7 +85,7 @@ public static class PhotoQualityTests
         var detailedSource=Enumerable.Range(0,8192).Select(i=>(i%512)%2*1f).ToArray();
         var highMesh=PortraitPoints.MeshGrid(Enumerable.Repeat((byte)255,detailedSource.Length).ToArray(),detailedSource,512,16,512);
         // A 512-wide source with alternating columns must come back at full width and unchanged.
-        check(highMesh.Item3==512&&highMesh.Item2.SequenceEqual(detailedSource),"High Detail mesh retains depth features lost by the former 240-pixel cap");
+        check(highMesh.Width==512&&highMesh.Depth.SequenceEqual(detailedSource),"High Detail mesh retains depth features lost by the former 240-pixel cap");
         var scene=new SceneData();scene.Points.Add(new(1,2,3));scene.Points.Add(new(4,6,8));
         // Left columns 0.2, right 0.8, with lone spikes at index 38 (interior) and index 0
         // (corner) placed on the 0.2 side.
@@ -111,7 +111,7 @@ public static class PhotoQualityTests
         // The single point at X=2 comes after 90000 others, so it shows up only if every point is
         // drawn.
         var render=PointRasterizer.Render(Enumerable.Repeat(new Point3D(-2,0,0),90000).Append(new(2,0,0)).ToList(),200,200,10,0,0,.1,0,new());
-        // Stride 800 is 200 pixels × 4 BGRA bytes; byte 80563 is the alpha of pixel (40,100),
+        // Stride 800 is 200 pixels × 4 BGRA bytes; byte 80563 is the alpha of pixel (140,100),
         // where the last point lands.
         var bgra=new byte[160000];render.CopyPixels(bgra,800,0);
         check(bgra[80563]>0,"Preview includes points after index 90,000 without decimation");

@@ -26,7 +26,7 @@ internal static class PortraitEnhancementTests
     }
     public static void Run(System.Action<bool, string> check, string output)
     {
-        var baseline = new ProjectSettings { Layout = 0, Depth = 6, PointSpacing = 0.2, Sharpness = 0 };
+        var baseline = new ProjectSettings { Layout = LayoutMode.Portrait, Depth = 6, PointSpacing = 0.2, Sharpness = 0 };
         int n = 64 * 64;
         var depth = new DepthMeshResult {
             Width = 64, Height = 64,
@@ -84,7 +84,7 @@ internal static class PortraitEnhancementTests
         check(PortraitEnhancements.GenerateLayers(depth, layered, 0, 0, 64, 64, 8, 8, 0, 0, 6).Count == 0, "Cutout background produces no layered points");
         bool rejected = false; try { PortraitEnhancements.Validate(new ProjectSettings { FaceWidth = double.NaN }); }
         catch (InvalidDataException) { rejected = true; } check(rejected, "Invalid face settings rejected before processing");
-        // A 150 by 150 area at the default spacing may still be under the limit. The retry at
+        // A 150 by 150 area at the fixture's 0.2 spacing may still be under the limit. The retry at
         // spacing 0.04 gives roughly 3750 by 3750 cells per layer, which must be refused before
         // arrays are allocated.
         rejected = false; try { PortraitEnhancements.GenerateLayers(depth, layered, 0, 0, 64, 64, 150, 150, 0, 0, 6); }
@@ -106,17 +106,17 @@ internal static class PortraitEnhancementTests
         var project = ProjectFile.Load(args[di + 1]); Hydrate(project);
         // Tones are turned off first so that the "before" texture is the untoned baseline.
         project.Settings.FaceToneEnabled = false;
-        var originalTexture = SceneBuilder.Build(project.Depth, project.Settings);
-        PortraitStudio.SavePng(Path.Combine(output, "face-texture-before.png"), originalTexture.Texture.Image);
+        var untonedScene = SceneBuilder.Build(project.Depth, project.Settings);
+        PortraitStudio.SavePng(Path.Combine(output, "face-texture-before.png"), untonedScene.Texture.Image);
         project.Settings.FaceToneEnabled = true;
         project.Settings.FaceX = .535; project.Settings.FaceY = .455; project.Settings.FaceWidth = .36; project.Settings.FaceHeight = .55;
         project.Settings.FaceContrast = 1.2; project.Settings.FaceShadows = .08; project.Settings.FaceHighlights = .35;
         var toned = SceneBuilder.Build(project.Depth, project.Settings);
         PortraitStudio.SavePng(Path.Combine(output, "face-texture-after.png"), toned.Texture.Image);
         MeshExport.Write(Path.Combine(output, "TalmeLor-face-test.obj"), ExportProfiles.Orient(toned, project.Settings.ExportOrientation));
-        string bow = Path.Combine(output, "TalmeLor-Face-Tones-ComMarker.zip");
-        ComMarkerBundle.Write(bow, ExportProfiles.Orient(toned, project.Settings.ExportOrientation), project.Settings);
-        using (var zip = ZipFile.OpenRead(bow))
+        string bundlePath = Path.Combine(output, "TalmeLor-Face-Tones-ComMarker.zip");
+        ComMarkerBundle.Write(bundlePath, ExportProfiles.Orient(toned, project.Settings.ExportOrientation), project.Settings);
+        using (var zip = ZipFile.OpenRead(bundlePath))
         {
             using var objReader = new StreamReader(zip.GetEntry("TalmeLor.obj")!.Open());
             var obj = objReader.ReadToEnd();
@@ -138,18 +138,18 @@ internal static class PortraitEnhancementTests
         // These settings change the in-memory project that is also passed to the editor window
         // further down.
         project.Settings.PortraitLayers = 3; project.Settings.PointSpacing = .06; project.Settings.LayerTone = 1.3; project.Settings.StaggerLayers = true;
-        var stackSmoke = SceneBuilder.Build(project.Depth, project.Settings);
+        var layeredScene = SceneBuilder.Build(project.Depth, project.Settings);
         string layerProject = Path.Combine(output, "My-Keepsake-Layered-Test.k3dproj");
         ProjectFile.Save(layerProject, project);
         var layeredReopen = ProjectFile.Load(layerProject); Hydrate(layeredReopen);
-        check(layeredReopen.Settings.PortraitLayers == 3 && SceneBuilder.Build(layeredReopen.Depth, layeredReopen.Settings).Points.SequenceEqual(stackSmoke.Points), "Layered settings and exact points survive save/reopen");
+        check(layeredReopen.Settings.PortraitLayers == 3 && SceneBuilder.Build(layeredReopen.Depth, layeredReopen.Settings).Points.SequenceEqual(layeredScene.Points), "Layered settings and exact points survive save/reopen");
         using (var zip = ZipFile.OpenRead(layerProject)) using (var stream = zip.GetEntry("settings.json")!.Open())
         using (var json = JsonDocument.Parse(stream)) check(json.RootElement.GetProperty("Version").GetInt32() == 4, "Enhanced project uses format 4 to prevent silent loss in older apps");
         string ply = Path.Combine(output, "layered-test.ply");
-        MeshExport.Write(ply, ExportProfiles.Orient(stackSmoke, 1));
-        check(File.ReadLines(ply).Take(10).Any(l => l == "element vertex " + stackSmoke.Points.Count), "PLY exports exact generated point count");
+        MeshExport.Write(ply, ExportProfiles.Orient(layeredScene, 1));
+        check(File.ReadLines(ply).Take(10).Any(l => l == "element vertex " + layeredScene.Points.Count), "PLY exports exact generated point count");
         // The render is 800 by 800 Bgra32, so the stride is 800 * 4 bytes.
-        var layeredImage = CloudRaster.Render(stackSmoke.Points.Select(p => new CloudPoint(p.X, p.Y, p.Z)).ToArray(), 800, 800, 50, 0, 0, .06, .65, default, 0, true);
+        var layeredImage = CloudRaster.Render(layeredScene.Points.Select(p => new CloudPoint(p.X, p.Y, p.Z)).ToArray(), 800, 800, 50, 0, 0, .06, .65, default, 0, true);
         PortraitStudio.SavePng(Path.Combine(output, "layered-tone-preview.png"), BitmapSource.Create(800, 800, 96, 96, PixelFormats.Bgra32, null, layeredImage, 800 * 4));
 
         var ui = new FaceToneWindow(project.Pixels, project.Mask, project.Width, project.Height, layeredReopen.Settings);

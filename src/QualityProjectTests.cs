@@ -19,7 +19,7 @@ internal static class QualityProjectTests
         byte[] mask = Enumerable.Repeat((byte)255, 8 * 1036).ToArray();
         byte[] preview = new byte[8 * 1036 * 4];
         var depth = new float[8 * 1036];
-        var baseline = new float[8 * 1036];
+        var brushEdits = new float[8 * 1036];
         for (int r = 0; r < 8; r++) for (int c = 0; c < 1036; c++)
         {
             int i = r * 1036 + c;
@@ -31,8 +31,8 @@ internal static class QualityProjectTests
         }
         // One nonzero brush edit at row 4, column 501 is enough to tell whether edits are saved at
         // their exact position.
-        baseline[4 * 1036 + 501] = 0.015f;
-        var result = new DepthMeshResult { Width = 1036, Height = 8, Mask = mask, Depth = depth, PreviewBgra = preview, BrushEdits = baseline };
+        brushEdits[4 * 1036 + 501] = 0.015f;
+        var result = new DepthMeshResult { Width = 1036, Height = 8, Mask = mask, Depth = depth, PreviewBgra = preview, BrushEdits = brushEdits };
         var settings = new ProjectSettings { PreserveDepthDetail = true, EngravingPeakTone = 0.85, EngravingGamma = 1.10, PointSpacing = 0.5 };
         var projectPath = Path.Combine(output, "quality-high-resolution.k3dproj");
         ProjectFile.Save(projectPath, new ProjectData(preview, mask, 1036, 8, settings, result));
@@ -40,7 +40,7 @@ internal static class QualityProjectTests
         using (var archive = ZipFile.OpenRead(projectPath))
         using (var stream = archive.GetEntry("settings.json")!.Open())
             check(JsonSerializer.Deserialize<ProjectFile.Envelope>(stream)!.Version == 11, "Quality project uses an explicit version so old apps cannot silently ignore its settings");
-        check(reopened.Depth.Width == 1036 && reopened.Depth.Height == 8 && reopened.Depth.Depth.SequenceEqual(depth) && reopened.Depth.BrushEdits.SequenceEqual(baseline), "1036-pixel floating-point depth and local brush edits survive save and reopen exactly");
+        check(reopened.Depth.Width == 1036 && reopened.Depth.Height == 8 && reopened.Depth.Depth.SequenceEqual(depth) && reopened.Depth.BrushEdits.SequenceEqual(brushEdits), "1036-pixel floating-point depth and local brush edits survive save and reopen exactly");
         check(reopened.Settings.PreserveDepthDetail && reopened.Settings.EngravingPeakTone == 0.85 && reopened.Settings.EngravingGamma == 1.10, "Mesh detail and final tone settings survive project reopening");
 
         var detailed = SceneBuilder.Build(reopened.Depth, reopened.Settings);

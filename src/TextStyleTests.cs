@@ -150,21 +150,21 @@ internal static class TextStyleTests
               && Math.Abs(Extent(sizeAfter.Text.Vertices, p => p.X) / Extent(sizeBefore.Text.Vertices, p => p.X) - 2) < 1e-9,
             "Doubling name size doubles actual glyph width and height before width fitting");
         // Doubling the message size doubles the height of a message-only scene.
-        var ordered = PortraitEnhancements.Clone(styled);
+        var messageOnly = PortraitEnhancements.Clone(styled);
         // An empty name leaves only the message, so the whole text extent belongs to it.
-        ordered.Name = "";
-        ordered.Message = "J";
-        ordered.MessageSize = 2;
-        var messageSmall = SceneBuilder.Build(depth, ordered);
-        ordered.MessageSize = 4;
-        var messageLarge = SceneBuilder.Build(depth, ordered);
+        messageOnly.Name = "";
+        messageOnly.Message = "J";
+        messageOnly.MessageSize = 2;
+        var messageSmall = SceneBuilder.Build(depth, messageOnly);
+        messageOnly.MessageSize = 4;
+        var messageLarge = SceneBuilder.Build(depth, messageOnly);
         check(Math.Abs(Extent(messageLarge.Text.Vertices, p => p.Y) / Extent(messageSmall.Text.Vertices, p => p.Y) - 2) < 1e-9,
             "Message size independently scales actual glyph geometry");
         fitSettings.Name = "A very long bold italic name";
         fitSettings.NameSize = 10;
         var longName = SceneBuilder.Build(depth, fitSettings);
         // Size 10 with a long name would overflow without fitting; every vertex must stay within
-        // 21 mm across and 22 mm vertically, plus a small tolerance.
+        // ±21 mm in X and ±22 mm in Y, plus a small tolerance.
         check(longName.Text.Vertices.Count > 0 && longName.Text.Vertices.All(p => Math.Abs(p.X) <= 21.001 && Math.Abs(p.Y) <= 22.001),
             "Long bold italic lettering still fits inside the crystal margins");
         var flatPhoto = PortraitEnhancements.Clone(styled);
@@ -212,11 +212,10 @@ internal static class TextStyleTests
     private static bool Near(Point3D a, Point3D b) => (a - b).Length < 1e-6;
     private static Point3D ParsePoint(string line)
     {
-        // The lambda's v is the token and the outer v the array; RemoveEmptyEntries tolerates
-        // repeated spaces.
-        var v = line.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        return new(v[0], v[1], v[2]);
+        // RemoveEmptyEntries tolerates repeated spaces.
+        var coordinates = line.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Select(token => double.Parse(token, CultureInfo.InvariantCulture)).ToArray();
+        return new(coordinates[0], coordinates[1], coordinates[2]);
     }
     private static int ProjectVersion(string path)
     {

@@ -42,7 +42,7 @@ public static class TextureExportTests
     // The squared length of each normal must be within 1e-7 of 1. NaN normals fail this
     // comparison.
     check(vn.Length==v.Length&&vt.Length==v.Length&&vn.All(n=>Math.Abs(n.Sum(c=>c*c)-1)<1e-7),"Every exported vertex has a UV and finite unit normal");
-    var portraitMesh=new MeshGeometry3D();var accentMesh=new MeshGeometry3D();
+    var portraitMesh=new MeshGeometry3D();var letteringMesh=new MeshGeometry3D();
     bool portrait=false;int faces=0;
     foreach(var line in lines)
     {
@@ -50,7 +50,7 @@ public static class TextureExportTests
       // lettering mesh until the next group line.
       if(line.StartsWith("g "))portrait=line=="g Portrait";
       if(!line.StartsWith("f "))continue;
-      faces++;var target=portrait?portraitMesh:accentMesh;
+      faces++;var target=portrait?portraitMesh:letteringMesh;
       foreach(var corner in line.Substring(2).Split(' '))
       {
         // OBJ indices start at 1. Every corner must use the same index for position, UV and
@@ -84,11 +84,11 @@ public static class TextureExportTests
     check(originalGray.SequenceEqual(reimportedGray),"PNG preserves every tuned photographic tone without compression loss");
     var modelGroup=new Model3DGroup();modelGroup.Children.Add(new AmbientLight(Colors.White));
     // An absolute 0..1 viewport maps the brush directly onto the mesh UVs.
-    var brush=new ImageBrush((ImageSource)imported){ViewportUnits=BrushMappingMode.Absolute,Viewport=new Rect(0,0,1,1)};
+    var brush=new ImageBrush(imported){ViewportUnits=BrushMappingMode.Absolute,Viewport=new Rect(0,0,1,1)};
     var material=new DiffuseMaterial(brush);
     // BackMaterial keeps the photo visible even if the camera sees the faces from behind.
     modelGroup.Children.Add(new GeometryModel3D(portraitMesh,material){BackMaterial=material});
-    modelGroup.Children.Add(new GeometryModel3D(accentMesh,material));
+    modelGroup.Children.Add(new GeometryModel3D(letteringMesh,material));
     var viewport=new Viewport3D{Width=800,Height=800,Camera=new OrthographicCamera(new Point3D(0,0,100),new Vector3D(0,0,-1),new Vector3D(0,1,0),54)};
     viewport.Children.Add(new ModelVisual3D{Content=modelGroup});
     var host=new Grid{Width=800,Height=800,Background=Brushes.Black};host.Children.Add(viewport);

@@ -6,9 +6,9 @@ namespace TalmeLor.Tests;
 public class DepthRidgesTests
 {
     [Fact]
-    public void FirstCommitGridSelfTestPasses()
+    public void DepthRidgeGridSelfTestPasses()
     {
-        // The first commit's own fixtures: the implicit grid equals Limit on the explicit edge
+        // DepthRidgeGridTests' own fixtures: the implicit grid equals Limit on the explicit edge
         // graph, cut-out gaps are not bridged, inputs stay unchanged, and a 1036² map stays under
         // 180 MiB of managed allocation.
         var output = Directory.CreateTempSubdirectory("ridges").FullName;

@@ -66,9 +66,8 @@ System.Windows.DependencyObject))return;_cloudSliderDragging=true;_refreshTimer.
   Grid.SetRow(inspectorTabs,1);right.Children.Add(inspectorTabs);
   var photoDepth=new StackPanel{Margin=new Thickness(12)};
   inspectorTabs.Items.Add(new TabItem{Header="Photo & depth",Content=new ScrollViewer{Content=photoDepth,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled}});
-  var workspaceTabs=tabs;
-  workspaceTabs.Margin=new Thickness(0);workspaceTabs.Background=CloudPanel;workspaceTabs.Foreground=CloudInk;
-  inspectorTabs.Items.Add(new TabItem{Header="All tools",Content=workspaceTabs});
+  tabs.Margin=new Thickness(0);tabs.Background=CloudPanel;tabs.Foreground=CloudInk;
+  inspectorTabs.Items.Add(new TabItem{Header="All tools",Content=tabs});
   AddPhotoMode(photoDepth);
   // Resetting the face adjustment clears both the enable flag and the tone brush before refreshing
   // the status text and marking settings changed.

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         // The format actually written comes from the chosen file name, which may differ from the
         // requested extension. It is remembered as the export format, and the project is marked
         // dirty so it gets saved.
-        TryAction(() => { var saved=Settings(); ExportProfiles.Write(dlg.FileName,_scene,saved); _exportFormat=System.IO.Path.GetExtension(dlg.FileName); _dirty=true; StatusText.Text="Exported portrait + 3D text: "+System.IO.Path.GetFileName(dlg.FileName)+(System.IO.Path.GetExtension(dlg.FileName).Equals(".obj",StringComparison.OrdinalIgnoreCase)?" — keep the OBJ, MTL and PNG files together.":""); });
+        TryAction(() => { ExportProfiles.Write(dlg.FileName,_scene,Settings()); _exportFormat=System.IO.Path.GetExtension(dlg.FileName); _dirty=true; StatusText.Text="Exported portrait + 3D text: "+System.IO.Path.GetFileName(dlg.FileName)+(System.IO.Path.GetExtension(dlg.FileName).Equals(".obj",StringComparison.OrdinalIgnoreCase)?" — keep the OBJ, MTL and PNG files together.":""); });
     }
     private void Demo_Click(object sender, RoutedEventArgs e) { if (ConfirmDiscard()) TryAction(LoadDemo); }
     internal void LoadDemo()
@@ -81,9 +81,8 @@ public partial class MainWindow : Window
             _originalPixels[o]=v; _originalPixels[o+1]=v; _originalPixels[o+2]=v; _originalPixels[o+3]=255; _mask[i]=(byte)(keep?255:0);
         }
         _beforeAutoTune=null; _undoMasks.Clear(); _redoMasks.Clear();
-        // The size passed here matches the hard-coded 240x300 above. AddPhotoTone must follow
-        // Generate because it writes into the new model.
-        _depthModel = DepthMeshGenerator.Generate(_originalPixels,_mask,240,300,"Standard",0.5,0.5); _scene = null; _approved = true; _backend="Built-in sample relief"; AddPhotoTone();
+        // AddPhotoTone must follow Generate because it writes into the new model.
+        _depthModel = DepthMeshGenerator.Generate(_originalPixels,_mask,_pixelWidth,_pixelHeight,"Standard",0.5,0.5); _scene = null; _approved = true; _backend="Built-in sample relief"; AddPhotoTone();
         ApplySettings(new ProjectSettings { Name = "Your keepsake", Message = "A moment, forever", Backend=_backend });
         _projectPath = null; _dirty=true;
         RenderMaskedImage(); ShowCrystal();

@@ -28,15 +28,15 @@ public partial class MainWindow
         check(MainRoot.IsAncestorOf(_cloudAiButton) && _cloudAiButton.Content.ToString() == "AI Remove Background",
             "AI background remover is clearly labeled and in the live workspace");
 
-        var chars = new StackPanel();
-        var gs = new Slider { Minimum = .4, Maximum = 2.5, Value = 1, TickFrequency = .05 };
-        var source = CloudSlider(chars, "Gamma", gs, "0.00");
-        check(source.SmallChange == .05 && source.IsSnapToTickEnabled && !source.IsMoveToPointEnabled,
+        var panel = new StackPanel();
+        var gamma = new Slider { Minimum = .4, Maximum = 2.5, Value = 1, TickFrequency = .05 };
+        var mirror = CloudSlider(panel, "Gamma", gamma, "0.00");
+        check(mirror.SmallChange == .05 && mirror.IsSnapToTickEnabled && !mirror.IsMoveToPointEnabled,
             "Sliders use predictable small increments rather than jump-to-click values");
-        var entry = (FrameworkElement)((DockPanel)chars.Children[0]).Children.OfType<TextBox>().Single();
+        var entry = ((DockPanel)panel.Children[0]).Children.OfType<TextBox>().Single();
         entry.SetCurrentValue(TextBox.TextProperty, 1.25.ToString(System.Globalization.CultureInfo.CurrentCulture));
         entry.GetBindingExpression(TextBox.TextProperty)!.UpdateSource();
-        check(Math.Abs(gs.Value - 1.25) < .001 && Math.Abs(source.Value - 1.25) < .001,
+        check(Math.Abs(gamma.Value - 1.25) < .001 && Math.Abs(mirror.Value - 1.25) < .001,
             "Typed numeric values update the original setting and linked slider");
 
         // With the drag flag set, a value change must only mark edits pending; the refresh timer
